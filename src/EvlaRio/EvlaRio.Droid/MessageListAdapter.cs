@@ -20,6 +20,7 @@ namespace institute
 		private string tnImageFolderPath;
 		private int displayRowCount;
 		private const int displayRowIncrementCount = 10; 
+		public const int TYPE_MORE_POSTS = PostType.TypeMoreButton - 1;
 
 		public bool AddRemovePostSelection(int postId)
 		{
@@ -442,7 +443,7 @@ namespace institute
 										seekBar.Progress = 0;
 										seekBar.Max = post.AudioDurationInMs;
 										seekBar.Tag = adapterDataPosition.ToString ();
-										seekBar.SetOnSeekBarChangeListener (context as SeekBar.IOnSeekBarChangeListener);
+										seekBar.SetOnSeekBarChangeListener (fragment);
 										var durationTextView = view.FindViewById<TextView> (Resource.Id.AudioDurationdTextView);
 										durationTextView.Text = "00:00" + " / " + new System.TimeSpan (0, 0, 0, 0, post.AudioDurationInMs).ToString (@"mm\:ss");
 										seekBar.Enabled = (post.State == -2);

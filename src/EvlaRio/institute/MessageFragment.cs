@@ -34,7 +34,7 @@ namespace institute
         ActionMode.ICallback, View.IOnLongClickListener, MediaScannerConnection.IOnScanCompletedListener, SeekBar.IOnSeekBarChangeListener
     {
         Home Home;
-        Institute.MainState AppState;
+        MainState AppState;
         View FragView;
 
         public MessageListAdapter listViewAdapter;
@@ -261,9 +261,9 @@ namespace institute
                     if (v != null)
                     {
                         if (AddRemovePostSelection(listViewAdapter[position].ID))
-                            v.FindViewById<LinearLayout>(Resource.Id.llPostContent).SetBackgroundResource(Resource.Drawable.post_border_grey);
+                            v.FindViewById<LinearLayout>(Resource.Id.content_area1).SetBackgroundResource(Resource.Drawable.post_border_grey);
                         else
-                            v.FindViewById<LinearLayout>(Resource.Id.llPostContent).SetBackgroundResource(Resource.Drawable.post_border);
+                            v.FindViewById<LinearLayout>(Resource.Id.content_area1).SetBackgroundResource(Resource.Drawable.post_border);
                     }
                     else
                     {
@@ -276,9 +276,9 @@ namespace institute
                         View vi = listView.GetChildAt(index);
 
                         if (AddRemovePostSelection(listViewAdapter[position].ID))
-                            vi.FindViewById<LinearLayout>(Resource.Id.llPostContent).SetBackgroundResource(Resource.Drawable.post_border_grey);
+                            vi.FindViewById<LinearLayout>(Resource.Id.content_area1).SetBackgroundResource(Resource.Drawable.post_border_grey);
                         else
-                            vi.FindViewById<LinearLayout>(Resource.Id.llPostContent).SetBackgroundResource(Resource.Drawable.post_border);
+                            vi.FindViewById<LinearLayout>(Resource.Id.content_area1).SetBackgroundResource(Resource.Drawable.post_border);
                     }
                 }
             }
@@ -359,9 +359,9 @@ namespace institute
                 if (v != null)
                 {
                     if (AddRemovePostSelection(listViewAdapter[position].ID))
-                        v.FindViewById<LinearLayout>(Resource.Id.llPostContent).SetBackgroundResource(Resource.Drawable.post_border_grey);
+                        v.FindViewById<LinearLayout>(Resource.Id.content_area1).SetBackgroundResource(Resource.Drawable.post_border_grey);
                     else
-                        v.FindViewById<LinearLayout>(Resource.Id.llPostContent).SetBackgroundResource(Resource.Drawable.post_border);
+                        v.FindViewById<LinearLayout>(Resource.Id.content_area1).SetBackgroundResource(Resource.Drawable.post_border);
                 }
                 else
                 {
@@ -374,9 +374,9 @@ namespace institute
                     View vi = listView.GetChildAt(index);
 
                     if (AddRemovePostSelection(listViewAdapter[position].ID))
-                        vi.FindViewById<LinearLayout>(Resource.Id.llPostContent).SetBackgroundResource(Resource.Drawable.post_border_grey);
+                        vi.FindViewById<LinearLayout>(Resource.Id.content_area1).SetBackgroundResource(Resource.Drawable.post_border_grey);
                     else
-                        vi.FindViewById<LinearLayout>(Resource.Id.llPostContent).SetBackgroundResource(Resource.Drawable.post_border);
+                        vi.FindViewById<LinearLayout>(Resource.Id.content_area1).SetBackgroundResource(Resource.Drawable.post_border);
                 }
             }
         }
@@ -672,7 +672,7 @@ namespace institute
 
                 View v = GetViewFromItemPosition(postPosition);
                 if (v != null)
-                    v.FindViewById<ImageView>(Resource.Id.lvAudioBtn).SetImageResource(Resource.Drawable.voice_play);
+                    v.FindViewById<ImageView>(Resource.Id.AudioPlayPauseBtn).SetImageResource(Resource.Drawable.voice_play);
 
                 ReleaseWakelock();
             }
@@ -690,7 +690,7 @@ namespace institute
                         {
                             View v2 = GetViewFromItemPosition(resetPlayBtn);  // reset previous audio player controls
                             if (v2 != null)
-                                v2.FindViewById<ImageView>(Resource.Id.lvAudioBtn).SetImageResource(Resource.Drawable.voice_play);
+                                v2.FindViewById<ImageView>(Resource.Id.AudioPlayPauseBtn).SetImageResource(Resource.Drawable.voice_play);
                         }
                     }
 
@@ -698,16 +698,16 @@ namespace institute
                     {
                         View v2 = GetViewFromItemPosition(audioIndex);
                         if (v2 != null)
-                            v2.FindViewById<ImageView>(Resource.Id.lvAudioBtn).SetImageResource(Resource.Drawable.voice_play);
+                            v2.FindViewById<ImageView>(Resource.Id.AudioPlayPauseBtn).SetImageResource(Resource.Drawable.voice_play);
 
                         audioIndex = -1;
                     }
 
                     string fileName = Path.Combine(AppState.MessageFilesPath, listViewAdapter[postPosition].LocalImageFileName);
 
-                    audioSeekBar = v.FindViewById<SeekBar>(Resource.Id.lvAudioSeekBar);
-                    audioTimeInfo = v.FindViewById<TextView>(Resource.Id.tvAudioTimeInfo);
-                    audioButton = v.FindViewById<ImageView>(Resource.Id.lvAudioBtn);
+                    audioSeekBar = v.FindViewById<SeekBar>(Resource.Id.SeekBar);
+                    audioTimeInfo = v.FindViewById<TextView>(Resource.Id.AudioDurationdTextView);
+                    audioButton = v.FindViewById<ImageView>(Resource.Id.AudioPlayPauseBtn);
 
                     if (!string.IsNullOrEmpty(fileName) && File.Exists(fileName) && audioSeekBar != null && audioTimeInfo != null)
                     {
@@ -759,7 +759,7 @@ namespace institute
                             StartAudioTimer(100);
 
                             audioIndex = postPosition;
-                            v.FindViewById<ImageView>(Resource.Id.lvAudioBtn).SetImageResource(Resource.Drawable.voice_stop);
+                            v.FindViewById<ImageView>(Resource.Id.AudioPlayPauseBtn).SetImageResource(Resource.Drawable.voice_stop);
 
                             AudioManager audioManager = (AudioManager)Home.GetSystemService(Android.Content.Context.AudioService);
                             if (audioManager.GetStreamVolume(Android.Media.Stream.Music) == 0)
@@ -859,7 +859,7 @@ namespace institute
             int postPosition = int.Parse(seekBar.Tag as string);
 
             View v = GetViewFromItemPosition(postPosition);
-            TextView audioInfo = v.FindViewById<TextView>(Resource.Id.tvAudioTimeInfo);
+            TextView audioInfo = v.FindViewById<TextView>(Resource.Id.AudioDurationdTextView);
             audioInfo.Text = new TimeSpan(0, 0, 0, 0, seekBar.Progress).ToString("mm\\:ss") + " / " + new TimeSpan(0, 0, 0, 0, seekBar.Max).ToString("mm\\:ss");
 
             if (postPosition == audioIndex && audioPlayer != null)
@@ -880,8 +880,7 @@ namespace institute
             
             switch (v.Id)
             {
-                case Resource.Id.tvEnglishLessonFileSyncMsg:
-                case Resource.Id.btnEnglishLessonFileSync:
+                case Resource.Id.ImgDownloadLayout:
 
                     Intent downloadIntent = new Intent(Home, typeof(Institute.FileSyncService));
                     downloadIntent.PutExtra("postId", listViewAdapter[position].Key);
@@ -890,8 +889,8 @@ namespace institute
 
                     break;
 
-                case Resource.Id.tvEnglishLessonFileSyncProgress:
-                case Resource.Id.btnEnglishLessonFileDownload:
+                case Resource.Id.ImgDownloadBtn:
+                case Resource.Id.AudioDownloadBtn:
 
                     Intent cancelIntent = new Intent(Home, typeof(Institute.FileSyncService));
                     cancelIntent.PutExtra("postId", listViewAdapter[position].Key);
@@ -900,8 +899,8 @@ namespace institute
 
                     break;
 
-                case Resource.Id.rlImagePost:
-                case Resource.Id.ivPostImage:
+                case Resource.Id.img_layout:
+                case Resource.Id.ImgIV:
 
                     if (listViewAdapter[position].State == Institute.Global.PostState.DOWNLOAD_RETRY)
                     {
@@ -927,9 +926,8 @@ namespace institute
 
                     break;
 
-                case Resource.Id.rlAudioPost:
-                case Resource.Id.llAudioPost:
-                case Resource.Id.ivAudioPost:
+                case Resource.Id.AudioPlayPauseBtnLayout:
+                case Resource.Id.AudioFileLayout:
 
                     if (listViewAdapter[position].State == Institute.Global.PostState.DOWNLOAD_RETRY)
                     {

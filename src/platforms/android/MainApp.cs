@@ -3,6 +3,7 @@ using Android.Runtime;
 using PxtDroidCore;
 using System;
 using System.IO;
+using Activity = PxtDroidCore.Activity;
 
 namespace institute  
 {
@@ -42,6 +43,7 @@ namespace institute
       AppState.LocalUrl = "file:///android_asset/content/home.html";
 
       AppState.AppWwwUrl = "http://lakesideschool.example/";
+      AppState.AppUrl = "http://lakesideschool.example/";
 
       AppState.AppSecUrl = "http://lakesideschool.example/";
 

@@ -1,0 +1,19 @@
+using Android.App;
+using Android.OS;
+using AppLib;
+
+namespace institute
+{
+    /// <summary>
+    /// Text Message screen
+    /// </summary>
+    [Activity(Label = "Text Message", Theme = "@style/Theme.CustomDialog")]
+    public class TextMessage : FileMessageBase
+    {
+        protected override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            Init();
+        }
+    }
+}

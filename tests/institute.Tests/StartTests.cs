@@ -1,0 +1,36 @@
+using Android.App;
+using Android.Support.Design.Widget;
+using Android.Views;
+using Android.Widget;
+using Xunit;
+using static institute.Tests.TestApp;
+
+namespace institute.Tests
+{
+  public class StartTests
+  {
+    [Fact]
+    public void HomeOpensOnTheLastTabWithTheUnreadBadge()
+    {
+      var app = NewApp();
+      Assert.True(System.IO.Directory.Exists(app.AppState.MessageFilesPath));
+      var home = Start<Home>(app);
+      Assert.Contains("Toolbar #toolbar \"Lakeside School\"", Host.Screen());
+      Assert.Contains("WebView #WebView file:///android_asset/content/home.html", Host.Screen());
+      var nav = home.FindViewById<BottomNavigationView>(Resource.Id.bottom_navigation);
+      Assert.Equal(Resource.Id.menu_theschool, nav.SelectedItemId);
+
+      nav.SelectedItemId = Resource.Id.menu_studentzone;
+      Assert.Contains("WebView #WebView " + app.AppState.AppSecUrl, Host.Screen());
+      nav.SelectedItemId = Resource.Id.menu_messages;
+      Assert.NotNull(home.FindViewById<ListView>(Resource.Id.listView));
+      AppLib.Global.AddUnreadMessageCount(3);
+      home.Finish();
+
+      var again = Start<Home>(app);
+      Assert.Equal(Resource.Id.menu_messages, again.FindViewById<BottomNavigationView>(Resource.Id.bottom_navigation).SelectedItemId);
+      Assert.Equal(ViewStates.Visible, again.TvNotificationBadge.Visibility);
+      Assert.Equal("3", again.TvNotificationBadge.Text);
+    }
+  }
+}
