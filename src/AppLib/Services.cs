@@ -26,25 +26,4 @@ namespace AppLib
     {
     }
   }
-
-  public class RegisterGcmToken
-  {
-    public class Input
-    {
-      public string mobileNo { get; set; }
-      public string key { get; set; }
-      public string deviceId { get; set; }
-    }
-
-    public Input In { get; } = new Input();
-    public int ResultCode { get; private set; }
-
-    public RegisterGcmToken(string apiUrl, int version, string instCode)
-    {
-    }
-
-    public void Execute(ApiCallback callback, bool synchronous, int timeoutSeconds)
-    {
-    }
-  }
 }

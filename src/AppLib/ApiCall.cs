@@ -1,0 +1,88 @@
+using System;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Org.Json;
+using PxtDroidCore;
+
+namespace AppLib
+{
+  /// <summary>One call to the school's server: JSON in, JSON out, the HTTP status in ResultCode (0 when unreachable).</summary>
+  public class ApiCall
+  {
+    protected static readonly HttpClient Client = new HttpClient();
+
+    protected string Url;
+    protected HttpMethod Method = HttpMethod.Get;
+    public int ResultCode { get; protected set; }
+    public string Result { get; protected set; }
+
+    public ApiCall(string url)
+    {
+      Url = url;
+    }
+
+    protected virtual JSONObject GetBody()
+    {
+      return null;
+    }
+
+    public void Execute(ApiCallback callback, bool synchronous, int timeoutSeconds)
+    {
+      if (!synchronous)
+      {
+        Task.Run(() => Execute(callback, true, timeoutSeconds));
+        return;
+      }
+      try
+      {
+        using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds)))
+        using (var request = new HttpRequestMessage(Method, Url))
+        {
+          var body = GetBody();
+          if (body != null)
+            request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
+          using (var response = Client.SendAsync(request, cts.Token).Result)
+          {
+            Result = response.Content.ReadAsStringAsync().Result;
+            ResultCode = (int)response.StatusCode;
+          }
+        }
+      }
+      catch (Exception)
+      {
+        ResultCode = 0;
+      }
+      if (callback != null)
+        callback(GetType().Name, ResultCode);
+    }
+  }
+
+  public class RegisterGcmToken : ApiCall
+  {
+    public class Input
+    {
+      public string mobileNo { get; set; }
+      public string key { get; set; }
+      public string deviceId { get; set; }
+    }
+
+    public Input In { get; } = new Input();
+    string instCode;
+    int version;
+
+    public RegisterGcmToken(string apiUrl, int version, string instCode) : base(apiUrl + "RegisterGcmToken")
+    {
+      Method = HttpMethod.Post;
+      this.version = version;
+      this.instCode = instCode;
+    }
+
+    protected override JSONObject GetBody()
+    {
+      return new JSONObject().Put("mobileNo", In.mobileNo).Put("key", In.key).Put("deviceId", In.deviceId)
+        .Put("instCode", instCode).Put("version", version);
+    }
+  }
+}
