@@ -13,6 +13,17 @@ namespace AppLib
   [Service]
   public class InstAppMsgService : Service
   {
+    public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
+    {
+      switch (intent.GetStringExtra("cmd"))
+      {
+        case "DeleteLocalPosts":
+          break;
+        case "SendPost":
+          break;
+      }
+      return StartCommandResult.NotSticky;
+    }
   }
 
   [Service]
