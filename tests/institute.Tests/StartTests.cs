@@ -1,3 +1,4 @@
+using System.Linq;
 using Android.App;
 using Android.Support.Design.Widget;
 using Android.Views;
@@ -31,6 +32,21 @@ namespace institute.Tests
       Assert.Equal(Resource.Id.menu_messages, again.FindViewById<BottomNavigationView>(Resource.Id.bottom_navigation).SelectedItemId);
       Assert.Equal(ViewStates.Visible, again.TvNotificationBadge.Visibility);
       Assert.Equal("3", again.TvNotificationBadge.Text);
+    }
+
+    [Fact]
+    public void ANewStartResetsPostsLeftHalfDone()
+    {
+      var app = NewApp();
+      var received = new[] { AddPost(app, 2, 40), AddPost(app, 3, -4), AddPost(app, 2, -2) };
+      var sent = AddPost(app, 2, -3);
+      sent.Direction = AppLib.PostDirection.Sent;
+      app.AppState.Dal.Update(sent);
+
+      var again = new MainApp(System.IntPtr.Zero, Android.Runtime.JniHandleOwnership.DoNotTransfer);
+      again.OnCreate();
+      WaitFor(() => again.AppState.Dal.Find<AppLib.Post>(sent.ID).State == -6);
+      Assert.Equal(new[] { -1, -1, -2 }, received.Select(p => again.AppState.Dal.Find<AppLib.Post>(p.ID).State));
     }
   }
 }
