@@ -92,8 +92,7 @@ namespace institute.Tests
       var viewer = Start<PhotoViewer>(app, new Intent(app, typeof(PhotoViewer)).PutExtra("container", "box").PutExtra("resFileName", "p.png")
         .PutExtra("resExtension", "png").PutExtra("shareTitle", "Trip").PutExtra("title1", "One").PutExtra("title2", "Two").PutExtra("title3", "Three"));
       var screen = Host.Screen();
-      Assert.Contains("\"One\"", screen);
-      Assert.Contains("Two", screen);
+      Assert.Contains("Toolbar #toolbar \"One\" \"Two\"", screen);
       Assert.Contains("TextView #tvTitle \"Three\"", screen);
       Assert.Contains("#tvContent (gone)", screen);
       WaitFor(() => Item(viewer, Resource.Id.miRotateRight).IsVisible);
@@ -108,6 +107,47 @@ namespace institute.Tests
       Assert.EndsWith("box/p.png", Host.StartedIntents.Last().Data.ToString());
       viewer.OnOptionsItemSelected(new Android.Views.MenuItem(Android.Resource.Id.Home));
       Assert.True(viewer.IsFinishing);
+    }
+
+    [Fact]
+    public void RotatePostImageRenamesThePostAndItsThumbnail()
+    {
+      var app = NewApp();
+      var s = app.AppState;
+      var post = ImagePost(app, "r.jpg", 300, 500);
+      var name = "";
+      Imaging.RotatePostImage(s.MessageFilesPath, s.ThumbnailImagesPath, "r.jpg", post.ID, 90, ref name, s.Dal);
+      Assert.EndsWith(".jpg", name);
+      Assert.Equal(name, s.Dal.Find<Post>(post.ID).LocalImageFileName);
+      Assert.Equal("500x300", Size(Path.Combine(s.MessageFilesPath, name)));
+      Assert.Equal("200x120", Size(Path.Combine(s.ThumbnailImagesPath, name)));
+      Assert.False(File.Exists(Path.Combine(s.MessageFilesPath, "r.jpg")) || File.Exists(Path.Combine(s.ThumbnailImagesPath, "r.jpg")));
+    }
+
+    [Fact]
+    public void DeletedPostsLeaveTheGalleryAndNonImagesShowThePlaceholder()
+    {
+      var app = NewApp();
+      var a = ImagePost(app, "a.png");
+      File.WriteAllText(Path.Combine(app.AppState.MessageFilesPath, "b.png"), "text");
+      var b = AddPost(app, 2, -2, null, "b.png");
+      var viewer = OpenGallery(app, 1);
+      WaitFor(() => viewer.Fragments[1].Fragment.View.FindViewById<PhotoView>(Resource.Id.imgView).ImageResId == Resource.Animation.abc_fade_in);
+      Assert.False(Item(viewer, Resource.Id.ActionShare).IsVisible);
+
+      var broadcasts = LocalBroadcastManager.GetInstance(app);
+      broadcasts.SendBroadcast(new Intent("PostDeleted").PutExtra("key", b.ID.ToString()));
+      Assert.Equal("1 of 1", viewer.FindViewById<TextView>(Resource.Id.TitleText).Text);
+      WaitFor(() => Item(viewer, Resource.Id.ActionShare).IsVisible);
+      broadcasts.SendBroadcast(new Intent("PostDeleted").PutExtra("key", a.ID.ToString()));
+      Assert.IsType<Home>(Host.Top);
+
+      var folder = Path.Combine(FileUtils.GetAppDataDirectoryPath(), "LocalData", "box");
+      Directory.CreateDirectory(folder);
+      File.WriteAllText(Path.Combine(folder, "x.png"), "text");
+      var photo = Start<PhotoViewer>(app, new Intent(app, typeof(PhotoViewer)).PutExtra("container", "box").PutExtra("resFileName", "x.png"));
+      WaitFor(() => photo.Fragments[0].Fragment.imgView.ImageResId == Resource.Animation.abc_fade_in);
+      Assert.False(Item(photo, Resource.Id.miShare).IsVisible);
     }
   }
 }
