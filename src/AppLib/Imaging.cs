@@ -21,7 +21,7 @@ namespace AppLib
       using (var bm = Rotate(Path.Combine(messageFolder, localFileName), Path.Combine(messageFolder, name), degrees))
       {
         var w = Math.Min(200, bm.Width);
-        using (var tn = Bitmap.CreateScaledBitmap(bm, w, Math.Max(1, w * bm.Height / bm.Width), true))
+        using (var tn = Bitmap.CreateScaledBitmap(bm, w, w * bm.Height / bm.Width, true))
         using (var stream = File.Create(Path.Combine(thumbnailFolder, name)))
           tn.Compress(Format(name), 90, stream);
       }
