@@ -226,6 +226,8 @@ namespace institute
                         Home.MessageOptionMenu.FindItem(Resource.Id.show_older_posts).SetVisible(true);
                 }
 
+                if (Home.MessageOptionMenu != null)
+                    Home.MessageOptionMenu.FindItem(Resource.Id.menu_message_delete).SetVisible(!isNoPost);
 
                 Task.Run(() =>
                 {
@@ -284,7 +286,7 @@ namespace institute
             }
         }
 
-        private void ShowMorePosts()
+        public void ShowMorePosts()
         {
             int oldPostCount = listViewAdapter.Count;
             

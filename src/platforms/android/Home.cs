@@ -388,6 +388,10 @@ namespace institute
           if (MsgFrag != null)
             MsgFrag.InitMessageSync(true);
           return true;
+        case Resource.Id.show_older_posts:
+          if (MsgFrag != null)
+            MsgFrag.ShowMorePosts();
+          return true;
       }
       return true;
     }
