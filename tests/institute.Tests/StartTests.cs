@@ -24,9 +24,9 @@ namespace institute.Tests
       nav.SelectedItemId = Resource.Id.menu_studentzone;
       Assert.Contains("WebView #WebView " + app.AppState.AppSecUrl, Host.Screen());
       nav.SelectedItemId = Resource.Id.menu_messages;
-      Assert.NotNull(home.FindViewById<ListView>(Resource.Id.listView));
-      AppLib.Global.AddUnreadMessageCount(3);
+      WaitFor(() => home.FindViewById<LinearLayout>(Resource.Id.llMain).Visibility == ViewStates.Visible);
       home.Finish();
+      AppLib.Global.AddUnreadMessageCount(3);
 
       var again = Start<Home>(app);
       Assert.Equal(Resource.Id.menu_messages, again.FindViewById<BottomNavigationView>(Resource.Id.bottom_navigation).SelectedItemId);
