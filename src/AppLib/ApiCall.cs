@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -17,6 +18,7 @@ namespace AppLib
     protected HttpMethod Method = HttpMethod.Get;
     public int ResultCode { get; protected set; }
     public string Result { get; protected set; }
+    public CancellationToken Token;
 
     public ApiCall(string url)
     {
@@ -28,6 +30,11 @@ namespace AppLib
       return null;
     }
 
+    protected virtual string ReadResult(HttpResponseMessage response, CancellationToken token)
+    {
+      return response.Content.ReadAsStringAsync().Result;
+    }
+
     public void Execute(ApiCallback callback, bool synchronous, int timeoutSeconds)
     {
       if (!synchronous)
@@ -37,15 +44,16 @@ namespace AppLib
       }
       try
       {
-        using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds)))
+        using (var cts = CancellationTokenSource.CreateLinkedTokenSource(Token))
         using (var request = new HttpRequestMessage(Method, Url))
         {
+          cts.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
           var body = GetBody();
           if (body != null)
             request.Content = new StringContent(body.ToString(), Encoding.UTF8, "application/json");
-          using (var response = Client.SendAsync(request, cts.Token).Result)
+          using (var response = Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cts.Token).Result)
           {
-            Result = response.Content.ReadAsStringAsync().Result;
+            Result = ReadResult(response, cts.Token);
             ResultCode = (int)response.StatusCode;
           }
         }
@@ -83,6 +91,37 @@ namespace AppLib
     {
       return new JSONObject().Put("mobileNo", In.mobileNo).Put("key", In.key).Put("deviceId", In.deviceId)
         .Put("instCode", instCode).Put("version", version);
+    }
+  }
+
+  public class DownloadFile : ApiCall
+  {
+    string file;
+    Action<int> progress;
+
+    public DownloadFile(string apiUrl, string key, string file, Action<int> progress) : base(apiUrl + "Files/" + key)
+    {
+      this.file = file;
+      this.progress = progress;
+    }
+
+    protected override string ReadResult(HttpResponseMessage response, CancellationToken token)
+    {
+      if (!response.IsSuccessStatusCode)
+        return null;
+      long length = response.Content.Headers.ContentLength ?? 0, done = 0;
+      int n, percent = -1;
+      var buffer = new byte[65536];
+      using (var input = response.Content.ReadAsStream(token))
+      using (var output = File.Create(file))
+        while ((n = input.ReadAsync(buffer, 0, buffer.Length, token).Result) > 0)
+        {
+          output.Write(buffer, 0, n);
+          done += n;
+          if (done * 100 / length != percent)
+            progress(percent = (int)(done * 100 / length));
+        }
+      return file;
     }
   }
 }

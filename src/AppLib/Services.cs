@@ -1,13 +1,69 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
+using Android.Gms.Gcm;
+using Android.Gms.Iid;
+using Android.Graphics;
+using Android.Support.V4.Content;
+using Org.Json;
 using PxtDroidCore;
+using Path = System.IO.Path;
 
 namespace AppLib
 {
   [Service]
   public class InstMsgSyncService : Service
   {
+    public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
+    {
+      var state = ((PxtDroidCore.Application)Application).MainAppState;
+      if (!state.IsMsgSyncCallInProgress)
+      {
+        state.IsMsgSyncCallInProgress = true;
+        Task.Run(() => Sync(state, (InstituteDal)state.InstDal));
+      }
+      return StartCommandResult.NotSticky;
+    }
+
+    void Sync(ApplicationState state, InstituteDal dal)
+    {
+      int after = dal.ExecuteScalerValue<int>("select ifnull(max(cast(Key as integer)), 0) from Post where Direction = ?", PostDirection.Received);
+      var call = new ApiCall(state.ApiUrl + "Posts?after=" + after);
+      call.Execute(null, true, 45);
+      string action = "ConnectivityProblem";
+      if (call.ResultCode == 200)
+      {
+        var posts = new JSONArray(call.Result);
+        for (int i = 0; i < posts.Length(); i++)
+        {
+          var p = posts.GetJSONObject(i);
+          int type = p.GetInt("type"), size = p.OptInt("fileSize");
+          string resName = p.OptString("resName", null);
+          dal.Insert(new Post
+          {
+            Key = p.GetString("key"), Type = type, Txt = p.OptString("txt", null),
+            State = type == PostType.TypeText ? Global.PostState.SEND_SUCCESS : Global.PostState.DOWNLOAD_RETRY,
+            PostedAt = DateTime.Parse(p.GetString("postedAt"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal),
+            PostedBy = p.OptString("postedBy", null), PostedByUser = p.OptString("postedByUser", null),
+            ResName = resName, FileExtension = Path.GetExtension(resName)?.TrimStart('.'), AudioDurationInMs = p.OptInt("audioDurationInMs"),
+            FileSizeText = type == PostType.TypeText ? null : size < 1048576 ? (size + 1023) / 1024 + " KB" : (size / 1048576.0).ToString("0.0") + " MB",
+            Direction = PostDirection.Received
+          });
+        }
+        Global.AddUnreadMessageCount(posts.Length());
+        action = posts.Length() > 0 ? "PostUpdated" : "NoNewAnnouncement";
+      }
+      Global.SetSyncPending(call.ResultCode != 200);
+      state.IsMsgSyncCallInProgress = false;
+      LocalBroadcastManager.GetInstance(this).SendBroadcast(new Intent(action));
+      LocalBroadcastManager.GetInstance(this).SendBroadcast(new Intent("SyncOperationCompleted"));
+      StopSelf();
+    }
   }
 
   [Service]
@@ -29,12 +85,111 @@ namespace AppLib
   [Service]
   public class FileSyncService : Service
   {
+    readonly List<string> queue = new List<string>();
+    string current;
+    CancellationTokenSource cancel;
+
+    public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
+    {
+      var state = ((PxtDroidCore.Application)Application).MainAppState;
+      string key = intent.GetStringExtra("postId");
+      lock (queue)
+      {
+        if (intent.GetStringExtra("cmd") == "cancel")
+        {
+          if (key == current)
+            cancel.Cancel();
+          else if (queue.Remove(key))
+            SetState(state, key, Global.PostState.DOWNLOAD_RETRY);
+        }
+        else if (key != current && !queue.Contains(key))
+        {
+          queue.Add(key);
+          SetState(state, key, Global.PostState.DOWNLOAD_QUEUED);
+          if (current == null)
+          {
+            current = "";
+            Task.Run(() => Run(state));
+          }
+        }
+      }
+      return StartCommandResult.NotSticky;
+    }
+
+    void SetState(ApplicationState state, string key, int postState)
+    {
+      ((InstituteDal)state.InstDal).Execute("update Post set State = ? where Key = ?", postState, key);
+      state.OnPostDownloadProgress?.Invoke(key, postState);
+    }
+
+    void Run(ApplicationState state)
+    {
+      while (true)
+      {
+        string key;
+        lock (queue)
+        {
+          if (queue.Count == 0)
+          {
+            current = null;
+            break;
+          }
+          current = key = queue[0];
+          queue.RemoveAt(0);
+          cancel = new CancellationTokenSource();
+        }
+        Download(state, key, cancel.Token);
+      }
+      StopSelf();
+    }
+
+    void Download(ApplicationState state, string key, CancellationToken token)
+    {
+      var dal = (InstituteDal)state.InstDal;
+      var post = dal.QueryRecord<Post>("select * from Post where Key = ?", new object[] { key });
+      string name = Guid.NewGuid().ToString("N") + Path.GetExtension(post.ResName);
+      string file = Path.Combine(state.MessageFilesPath, name);
+      state.BeingDownloadedPostId = key;
+      var call = new DownloadFile(state.ApiUrl, key, file, percent =>
+      {
+        state.BeingDownloadedState = percent;
+        state.OnPostDownloadProgress?.Invoke(key, percent);
+      }) { Token = token };
+      call.Execute(null, true, 600);
+      state.BeingDownloadedPostId = null;
+      if (call.ResultCode != 200)
+      {
+        File.Delete(file);
+        SetState(state, key, Global.PostState.DOWNLOAD_RETRY);
+        return;
+      }
+      if (post.Type == PostType.TypeImage)
+        using (var bitmap = BitmapFactory.DecodeFile(file))
+        using (var thumbnail = Bitmap.CreateScaledBitmap(bitmap, Math.Min(200, bitmap.Width), Math.Max(1, Math.Min(200, bitmap.Width) * bitmap.Height / bitmap.Width), true))
+        using (var stream = File.Create(Path.Combine(state.ThumbnailImagesPath, name)))
+          thumbnail.Compress(Bitmap.CompressFormat.Jpeg, 90, stream);
+      dal.Execute("update Post set LocalImageFileName = ? where Key = ?", name, key);
+      SetState(state, key, Global.PostState.SEND_SUCCESS);
+      LocalBroadcastManager.GetInstance(this).SendBroadcast(new Intent("PostUpdated"));
+    }
   }
 
   public static class AppNotificationService
   {
     public static void Register(Context context)
     {
+      var state = ((PxtDroidCore.Application)context.ApplicationContext).MainAppState;
+      Task.Run(() =>
+      {
+        string token = InstanceID.GetInstance(context).GetToken(state.GcmId1, GoogleCloudMessaging.InstanceIdScope, null);
+        if (token == PlatformUtils.GetStringPreference("general", state.PKGcmToken, null))
+          state.CheckAndRegisterGcmTokenToServerIfRequired();
+        else
+        {
+          PlatformUtils.SetStringPreference("general", state.PKGcmToken, token);
+          state.InitRegisterGcmTokenToServer();
+        }
+      });
     }
   }
 }

@@ -437,23 +437,27 @@ namespace Android.Content
     /// <summary>Shared preferences, kept as a JSON file under the app's data folder.</summary>
     public class ISharedPreferences : Java.Lang.Object
     {
+        static readonly object Gate = new object();
         readonly string path;
         internal Dictionary<string, string> Values;
 
         internal ISharedPreferences(string path)
         {
             this.path = path;
-            Values = File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) : new Dictionary<string, string>();
+            lock (Gate)
+                Values = File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) : new Dictionary<string, string>();
         }
 
         public string GetString(string key, string defValue) { return Values.TryGetValue(key, out var v) ? v : defValue; }
         public bool GetBoolean(string key, bool defValue) { return Values.TryGetValue(key, out var v) ? bool.Parse(v) : defValue; }
         public ISharedPreferencesEditor Edit() { return new ISharedPreferencesEditor(this); }
 
-        internal void Save()
+        internal void Save(Dictionary<string, string> changes)
         {
-            lock (Android.App.Host.Lock)
+            lock (Gate)
             {
+                Values = new ISharedPreferences(path).Values;
+                foreach (var c in changes) Values[c.Key] = c.Value;
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllText(path, JsonSerializer.Serialize(Values));
             }
@@ -463,11 +467,12 @@ namespace Android.Content
     public class ISharedPreferencesEditor : Java.Lang.Object
     {
         readonly ISharedPreferences prefs;
+        readonly Dictionary<string, string> changes = new Dictionary<string, string>();
         internal ISharedPreferencesEditor(ISharedPreferences p) { prefs = p; }
-        public ISharedPreferencesEditor PutString(string key, string value) { prefs.Values[key] = value; return this; }
-        public ISharedPreferencesEditor PutBoolean(string key, bool value) { prefs.Values[key] = value.ToString(); return this; }
-        public void Apply() { prefs.Save(); }
-        public bool Commit() { prefs.Save(); return true; }
+        public ISharedPreferencesEditor PutString(string key, string value) { changes[key] = value; return this; }
+        public ISharedPreferencesEditor PutBoolean(string key, bool value) { changes[key] = value.ToString(); return this; }
+        public void Apply() { prefs.Save(changes); }
+        public bool Commit() { prefs.Save(changes); return true; }
     }
 
     public class Intent : Java.Lang.Object
