@@ -165,7 +165,7 @@ namespace AppLib
       }
       if (post.Type == PostType.TypeImage)
         using (var bitmap = BitmapFactory.DecodeFile(file))
-        using (var thumbnail = Bitmap.CreateScaledBitmap(bitmap, Math.Min(200, bitmap.Width), Math.Max(1, Math.Min(200, bitmap.Width) * bitmap.Height / bitmap.Width), true))
+        using (var thumbnail = Bitmap.CreateScaledBitmap(bitmap, Math.Min(200, bitmap.Width), Math.Min(200, bitmap.Width) * bitmap.Height / bitmap.Width, true))
         using (var stream = File.Create(Path.Combine(state.ThumbnailImagesPath, name)))
           thumbnail.Compress(Bitmap.CompressFormat.Jpeg, 90, stream);
       dal.Execute("update Post set LocalImageFileName = ? where Key = ?", name, key);

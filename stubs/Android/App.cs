@@ -454,6 +454,7 @@ namespace Android.Content
 
         internal void Save(Dictionary<string, string> changes)
         {
+            lock (Android.App.Host.Lock)
             lock (Gate)
             {
                 Values = new ISharedPreferences(path).Values;

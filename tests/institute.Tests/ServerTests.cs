@@ -18,8 +18,6 @@ namespace institute.Tests
 {
   public class ServerTests
   {
-    static ServerTests() => System.Threading.ThreadPool.SetMinThreads(32, 32);
-
     static string Post(int key, int type, string txt, string resName = "", int size = 0) =>
       $"{{\"key\":{key},\"type\":{type},\"txt\":\"{txt}\",\"postedAt\":\"2026-03-0{key}T08:00:00Z\",\"postedBy\":\"Office\",\"postedByUser\":\"Ann\",\"resName\":\"{resName}\",\"fileSize\":{size},\"audioDurationInMs\":0}}";
 
