@@ -19,16 +19,19 @@ namespace AppLib
     {
       var name = Guid.NewGuid().ToString("N") + Path.GetExtension(localFileName);
       using (var bm = Rotate(Path.Combine(messageFolder, localFileName), Path.Combine(messageFolder, name), degrees))
-      {
-        var w = Math.Min(200, bm.Width);
-        using (var tn = Bitmap.CreateScaledBitmap(bm, w, w * bm.Height / bm.Width, true))
-        using (var stream = File.Create(Path.Combine(thumbnailFolder, name)))
-          tn.Compress(Format(name), 90, stream);
-      }
+        SaveThumbnail(bm, Path.Combine(thumbnailFolder, name));
       dal.Execute("update Post set LocalImageFileName = ? where ID = ?", name, postId);
       File.Delete(Path.Combine(messageFolder, localFileName));
       File.Delete(Path.Combine(thumbnailFolder, localFileName));
       newFileName = name;
+    }
+
+    public static void SaveThumbnail(Bitmap bm, string path)
+    {
+      var w = Math.Min(200, bm.Width);
+      using (var tn = Bitmap.CreateScaledBitmap(bm, w, w * bm.Height / bm.Width, true))
+      using (var stream = File.Create(path))
+        tn.Compress(Format(path), 90, stream);
     }
 
     static Bitmap Rotate(string path, string newPath, int degrees)

@@ -191,9 +191,7 @@ namespace AppLib
       }
       if (post.Type == PostType.TypeImage)
         using (var bitmap = BitmapFactory.DecodeFile(file))
-        using (var thumbnail = Bitmap.CreateScaledBitmap(bitmap, Math.Min(200, bitmap.Width), Math.Min(200, bitmap.Width) * bitmap.Height / bitmap.Width, true))
-        using (var stream = File.Create(Path.Combine(state.ThumbnailImagesPath, name)))
-          thumbnail.Compress(Bitmap.CompressFormat.Jpeg, 90, stream);
+          Imaging.SaveThumbnail(bitmap, Path.Combine(state.ThumbnailImagesPath, name));
       dal.Execute("update Post set LocalImageFileName = ? where Key = ?", name, key);
       SetState(state, key, Global.PostState.SEND_SUCCESS);
       LocalBroadcastManager.GetInstance(this).SendBroadcast(new Intent("PostUpdated"));
