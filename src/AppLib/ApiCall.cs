@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -83,6 +84,25 @@ namespace AppLib
     {
       return new JSONObject().Put("mobileNo", In.mobileNo).Put("key", In.key).Put("deviceId", In.deviceId)
         .Put("instCode", instCode).Put("version", version);
+    }
+  }
+
+  public class SendPost : ApiCall
+  {
+    Post post;
+    string file;
+
+    public SendPost(string apiUrl, Post post, string file) : base(apiUrl + "Posts")
+    {
+      Method = HttpMethod.Post;
+      this.post = post;
+      this.file = file;
+    }
+
+    protected override JSONObject GetBody()
+    {
+      return new JSONObject().Put("type", post.Type).Put("txt", post.Txt).Put("resName", post.ResName)
+        .Put("file", file == null ? "" : Convert.ToBase64String(File.ReadAllBytes(file)));
     }
   }
 }

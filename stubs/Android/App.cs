@@ -226,6 +226,12 @@ namespace Android.App
                 return s;
             }
         }
+
+        /// <summary>An activity started for a result (a picker) hands it back to the activity that asked.</summary>
+        public static void DeliverResult(Activity a, int requestCode, Result resultCode, Intent data)
+        {
+            lock (Lock) a.DeliverResult(requestCode, resultCode, data);
+        }
     }
 
     public class Application : Context
@@ -317,6 +323,7 @@ namespace Android.App
         public virtual void OnUserInteraction() { }
         public virtual bool OnCreateOptionsMenu(IMenu menu) { return true; }
         public virtual bool OnOptionsItemSelected(IMenuItem item) { return false; }
+        internal void DeliverResult(int requestCode, Result resultCode, Intent data) { OnActivityResult(requestCode, resultCode, data); }
     }
 
     public class Service : Context
@@ -432,6 +439,14 @@ namespace Android.Content
         {
             return new ISharedPreferences(Path.Combine(FilesDir, "shared_prefs", name + ".json"));
         }
+
+        public ContentResolver ContentResolver { get { return new ContentResolver(); } }
+    }
+
+    /// <summary>Opens the content of a file:// URI.</summary>
+    public class ContentResolver : Java.Lang.Object
+    {
+        public Stream OpenInputStream(Android.Net.Uri uri) { return File.OpenRead(uri.Path); }
     }
 
     /// <summary>Shared preferences, kept as a JSON file under the app's data folder.</summary>
@@ -443,7 +458,7 @@ namespace Android.Content
         internal ISharedPreferences(string path)
         {
             this.path = path;
-            Values = File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) : new Dictionary<string, string>();
+            lock (Android.App.Host.Lock) Values = File.Exists(path) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) : new Dictionary<string, string>();
         }
 
         public string GetString(string key, string defValue) { return Values.TryGetValue(key, out var v) ? v : defValue; }

@@ -74,6 +74,12 @@ namespace Android.Graphics
         }
 
         public static Task<Bitmap> DecodeFileAsync(string pathName) { return Task.Run(() => DecodeFile(pathName)); }
+
+        public static Bitmap DecodeStream(Stream stream)
+        {
+            var sk = SKBitmap.Decode(stream);
+            return sk == null ? null : new Bitmap(sk);
+        }
     }
 }
 
@@ -127,6 +133,7 @@ namespace Android.Net
         public static Uri Parse(string uriString) { return new Uri(uriString); }
         public override string ToString() { return value; }
         public string Path { get { return new System.Uri(value).LocalPath; } }
+        public string LastPathSegment { get { return System.IO.Path.GetFileName(Path); } }
     }
 
     public class NetworkInfo : Java.Lang.Object

@@ -388,6 +388,15 @@ namespace institute
           if (MsgFrag != null)
             MsgFrag.InitMessageSync(true);
           return true;
+        case Resource.Id.menu_new_message:
+          StartActivity(GetTextMessageIntent());
+          return true;
+        case Resource.Id.menu_photo_message:
+          StartActivity(GetGalleryPhotoMessageIntent());
+          return true;
+        case Resource.Id.menu_file_message:
+          StartActivity(GetFileMessageIntent());
+          return true;
       }
       return true;
     }

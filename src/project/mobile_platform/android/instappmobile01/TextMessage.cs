@@ -13,6 +13,7 @@ namespace institute
         protected override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
+            TextOnly = true;
             Init();
         }
     }
