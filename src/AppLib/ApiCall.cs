@@ -124,4 +124,23 @@ namespace AppLib
       return file;
     }
   }
+
+  public class SendPost : ApiCall
+  {
+    Post post;
+    string file;
+
+    public SendPost(string apiUrl, Post post, string file) : base(apiUrl + "Posts")
+    {
+      Method = HttpMethod.Post;
+      this.post = post;
+      this.file = file;
+    }
+
+    protected override JSONObject GetBody()
+    {
+      return new JSONObject().Put("type", post.Type).Put("txt", post.Txt).Put("resName", post.ResName)
+        .Put("file", file == null ? "" : Convert.ToBase64String(File.ReadAllBytes(file)));
+    }
+  }
 }
