@@ -117,6 +117,11 @@ namespace AppLib
       PlatformUtils.SetStringPreference("general", "UnreadMessageCount", "0");
     }
 
+    public static string GetFileSizeText(long size)
+    {
+      return size < 1048576 ? (size + 1023) / 1024 + " KB" : (size / 1048576.0).ToString("0.0") + " MB";
+    }
+
     public static bool GetSyncPending()
     {
       return PlatformUtils.GetBoolPreference("general", "SyncPending", false);

@@ -81,12 +81,10 @@ namespace AppLib
         using (var src = ContentResolver.OpenInputStream(fileUri))
         using (var dst = File.Create(path))
           src.CopyTo(dst);
-        post.FileSizeText = (new FileInfo(path).Length / 1024.0).ToString("0.#") + " KB";
+        post.FileSizeText = Global.GetFileSizeText(new FileInfo(path).Length);
         if (post.Type == PostType.TypeImage)
           using (var bm = BitmapFactory.DecodeFile(path))
-          using (var tn = Bitmap.CreateScaledBitmap(bm, 200, Math.Max(1, 200 * bm.Height / bm.Width), true))
-          using (var dst = File.Create(Path.Combine(state.ThumbnailImagesPath, post.LocalImageFileName)))
-            tn.Compress(Bitmap.CompressFormat.Jpeg, 80, dst);
+            Imaging.SaveThumbnail(bm, Path.Combine(state.ThumbnailImagesPath, post.LocalImageFileName));
       }
       ((InstituteDal)state.InstDal).Insert(post);
       var intent = new Intent(this, typeof(InstAppMsgService));

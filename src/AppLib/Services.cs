@@ -40,9 +40,13 @@ namespace AppLib
       if (call.ResultCode == 200)
       {
         var posts = new JSONArray(call.Result);
+        int added = 0;
         for (int i = 0; i < posts.Length(); i++)
         {
           var p = posts.GetJSONObject(i);
+          if (dal.ExecuteScalerValue<int>("select count(*) from Post where Key = ?", p.GetString("key")) > 0)
+            continue;
+          added++;
           int type = p.GetInt("type"), size = p.OptInt("fileSize");
           string resName = p.OptString("resName", null);
           dal.Insert(new Post
@@ -52,12 +56,12 @@ namespace AppLib
             PostedAt = DateTime.Parse(p.GetString("postedAt"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal),
             PostedBy = p.OptString("postedBy", null), PostedByUser = p.OptString("postedByUser", null),
             ResName = resName, FileExtension = Path.GetExtension(resName)?.TrimStart('.'), AudioDurationInMs = p.OptInt("audioDurationInMs"),
-            FileSizeText = type == PostType.TypeText ? null : size < 1048576 ? (size + 1023) / 1024 + " KB" : (size / 1048576.0).ToString("0.0") + " MB",
+            FileSizeText = type == PostType.TypeText ? null : Global.GetFileSizeText(size),
             Direction = PostDirection.Received
           });
         }
-        Global.AddUnreadMessageCount(posts.Length());
-        action = posts.Length() > 0 ? "PostUpdated" : "NoNewAnnouncement";
+        Global.AddUnreadMessageCount(added);
+        action = added > 0 ? "PostUpdated" : "NoNewAnnouncement";
       }
       Global.SetSyncPending(call.ResultCode != 200);
       state.IsMsgSyncCallInProgress = false;

@@ -14,19 +14,8 @@ using static institute.Tests.TestApp;
 
 namespace institute.Tests
 {
-  public class ComposeTests : IDisposable
+  public class ComposeTests
   {
-    static ComposeTests()
-    {
-      ThreadPool.SetMinThreads(32, 32);
-    }
-
-    public void Dispose()
-    {
-      WaitFor(() => ThreadPool.PendingWorkItemCount == 0);
-      Thread.Sleep(300);
-    }
-
     static Home OpenMessages(MainApp app)
     {
       var home = Start<Home>(app);
@@ -88,6 +77,10 @@ namespace institute.Tests
       WaitFor(() => LastRow(home).FindViewById<TextView>(Resource.Id.TxtTextView).Text == "Hello school"
         && LastRow(home).FindViewById<ProgressBar>(Resource.Id.UploadCompleteDummy).Visibility == ViewStates.Gone);
       Assert.Equal(post.PostedAt.ToLocalTime().ToString("HH:mm"), LastRow(home).FindViewById<TextView>(Resource.Id.TimeStampTextView).Text);
+
+      home.OnOptionsItemSelected(home.OptionsMenu.FindItem(Resource.Id.menu_message_refresh));
+      WaitFor(() => !app.AppState.IsMsgSyncCallInProgress);
+      Assert.Equal(1, app.AppState.Dal.Table<Post>().Count());
       server.Listener.Stop();
     }
 

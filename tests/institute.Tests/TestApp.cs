@@ -18,8 +18,15 @@ namespace institute.Tests
   /// <summary>Starts the app as the host does, in a fresh data folder, and acts as its user.</summary>
   public static class TestApp
   {
+    static TestApp()
+    {
+      ThreadPool.SetMinThreads(32, 32);
+    }
+
     public static MainApp NewApp(string apiUrl = null)
     {
+      WaitFor(() => ThreadPool.PendingWorkItemCount == 0);
+      Thread.Sleep(300);
       var folder = Path.Combine(Path.GetTempPath(), "institute-" + Guid.NewGuid().ToString("N"));
       Directory.CreateDirectory(folder);
       Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
