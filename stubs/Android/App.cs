@@ -345,7 +345,6 @@ namespace Android.App
     public class Dialog : Java.Lang.Object
     {
         protected string Message;
-        public bool IsShowing { get { return Host.Dialog == this; } }
         public void Show() { lock (Host.Lock) Host.Dialog = this; }
         public void Dismiss() { lock (Host.Lock) if (Host.Dialog == this) Host.Dialog = null; }
         public void Cancel() { Dismiss(); }

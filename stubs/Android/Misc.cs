@@ -61,7 +61,6 @@ namespace Android.Graphics
             return new Bitmap(result);
         }
 
-        public void Recycle() { Sk.Dispose(); }
         public override void Dispose() { Sk.Dispose(); }
     }
 
@@ -199,12 +198,10 @@ namespace Org.Json
 
         public JSONObject Put(string name, string value) { Node[name] = value; return this; }
         public JSONObject Put(string name, int value) { Node[name] = value; return this; }
-        public bool Has(string name) { return Node.ContainsKey(name); }
         public string GetString(string name) { return Node[name] is JsonValue v ? v.ToString() : throw new JSONException(name); }
         public string OptString(string name, string fallback = "") { return Node[name] is JsonValue v ? v.ToString() : fallback; }
         public int GetInt(string name) { return int.Parse(GetString(name)); }
         public int OptInt(string name) { return int.TryParse(OptString(name), out var i) ? i : 0; }
-        public JSONArray GetJSONArray(string name) { return new JSONArray((JsonArray)Node[name]); }
         public override string ToString() { return Node.ToJsonString(); }
     }
 

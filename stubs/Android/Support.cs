@@ -18,7 +18,6 @@ namespace Android.Support.V4.App
         public FragmentActivity Activity { get; internal set; }
         public Android.Views.View View { get; internal set; }
         public Context Context { get { return Activity; } }
-        public bool IsAdded { get { return Activity != null; } }
 
         public virtual void OnAttach(Android.App.Activity activity) { }
         public virtual void OnCreate(Bundle savedInstanceState) { }
