@@ -56,7 +56,8 @@ namespace Android.Graphics
             {
                 canvas.Translate(result.Width / 2f, result.Height / 2f);
                 canvas.RotateDegrees(quarter * 90);
-                canvas.DrawBitmap(source.Sk, new SKRect(x, y, x + width, y + height), new SKRect(-width / 2f, -height / 2f, width / 2f, height / 2f));
+                using (var image = SKImage.FromBitmap(source.Sk))
+                    canvas.DrawImage(image, -x - width / 2f, -y - height / 2f, new SKSamplingOptions(SKFilterMode.Linear));
             }
             return new Bitmap(result);
         }
