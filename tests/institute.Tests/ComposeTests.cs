@@ -5,7 +5,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using Android.App;
 using Android.Content;
-using Android.Support.Design.Widget;
 using Android.Views;
 using Android.Widget;
 using AppLib;
@@ -16,13 +15,6 @@ namespace institute.Tests
 {
   public class ComposeTests
   {
-    static Home OpenMessages(MainApp app)
-    {
-      var home = Start<Home>(app);
-      home.FindViewById<BottomNavigationView>(Resource.Id.bottom_navigation).SelectedItemId = Resource.Id.menu_messages;
-      return home;
-    }
-
     static Activity Compose(Home home, int itemId, string pick = null)
     {
       home.OnOptionsItemSelected(home.OptionsMenu.FindItem(itemId));

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Android.App;
 using Android.Content;
-using Android.Support.Design.Widget;
 using Android.Views;
 using Android.Widget;
 using AppLib;
@@ -21,8 +20,7 @@ namespace institute.Tests
     {
       var app = NewApp();
       seed(app);
-      var home = Start<Home>(app);
-      home.FindViewById<BottomNavigationView>(Id.bottom_navigation).SelectedItemId = Id.menu_messages;
+      var home = OpenMessages(app);
       WaitFor(() => home.FindViewById<View>(Id.llMain).Visibility == ViewStates.Visible);
       return (app, home, home.FindViewById<ListView>(Id.listView));
     }

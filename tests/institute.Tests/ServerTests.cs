@@ -23,15 +23,6 @@ namespace institute.Tests
 
     static void WritePosts(string folder, params string[] posts) => File.WriteAllText(Path.Combine(folder, "posts.json"), "[" + string.Join(",", posts) + "]");
 
-    static Home OpenMessages(MainApp app, bool refresh = true)
-    {
-      var home = Start<Home>(app);
-      home.FindViewById<BottomNavigationView>(Resource.Id.bottom_navigation).SelectedItemId = Resource.Id.menu_messages;
-      if (refresh)
-        Refresh(home);
-      return home;
-    }
-
     static void Refresh(Home home) => home.OnOptionsItemSelected(home.OptionsMenu.FindItem(Resource.Id.menu_message_refresh));
 
     static ListView List(Home home) => home.FindViewById<ListView>(Resource.Id.listView);
@@ -46,7 +37,7 @@ namespace institute.Tests
       var server = StartServer();
       WritePosts(server.Folder, Post(1, 1, "Sports day on Friday"), Post(2, 2, "Team photo", "team.png", 12000));
       var app = NewApp(server.Url);
-      var home = OpenMessages(app, false);
+      var home = OpenMessages(app);
       var indicator = home.FindViewById<SwipeRefreshLayout>(Resource.Id.srLayout);
       Host.Run(() => { Refresh(home); Assert.True(indicator.Refreshing); });
       WaitFor(() => !indicator.Refreshing && List(home).ChildCount == 2);
@@ -90,6 +81,7 @@ namespace institute.Tests
       WritePosts(server.Folder, Post(1, 2, "Prize giving", "prize.png", 1500000), Post(2, 2, "Choir", "choir.png", 1500000));
       var app = NewApp(server.Url);
       var home = OpenMessages(app);
+      Refresh(home);
       WaitFor(() => List(home).ChildCount == 2);
 
       var shown = new List<int>();
@@ -149,6 +141,7 @@ namespace institute.Tests
       WritePosts(server.Folder, Post(1, 2, "", "a.jpg", 900), Post(2, 2, "", "b.jpg", 900), Post(3, 2, "", "c.jpg", 900));
       var app = NewApp(server.Url);
       var home = OpenMessages(app);
+      Refresh(home);
       WaitFor(() => List(home).ChildCount == 3);
       lock (Host.Lock)
       {
@@ -170,7 +163,7 @@ namespace institute.Tests
       var server = StartServer();
       WritePosts(server.Folder, Post(1, 1, "One"), Post(2, 1, "Two"), Post(3, 1, "Three"));
       var app = NewApp(server.Url);
-      var home = OpenMessages(app, false);
+      var home = OpenMessages(app);
       Host.Run(() => { Refresh(home); Refresh(home); });
       WaitFor(() => !app.AppState.IsMsgSyncCallInProgress && List(home).ChildCount == 3);
       Refresh(home);

@@ -6,6 +6,7 @@ using System.Threading;
 using Android.App;
 using Android.Content;
 using Android.Runtime;
+using Android.Support.Design.Widget;
 using AppLib;
 using institute;
 using SkiaSharp;
@@ -41,6 +42,13 @@ namespace institute.Tests
     {
       from.StartActivity(intent ?? new Intent(from, typeof(T)));
       return (T)Host.Top;
+    }
+
+    public static Home OpenMessages(MainApp app)
+    {
+      var home = Start<Home>(app);
+      home.FindViewById<BottomNavigationView>(Resource.Id.bottom_navigation).SelectedItemId = Resource.Id.menu_messages;
+      return home;
     }
 
     public static void WaitFor(Func<bool> condition, int timeoutMs = 10000)

@@ -3,7 +3,6 @@ using System.Linq;
 using Android.App;
 using Android.Content;
 using Android.Graphics;
-using Android.Support.Design.Widget;
 using Android.Support.V4.Content;
 using Android.Views;
 using Android.Widget;
@@ -32,8 +31,7 @@ namespace institute.Tests
 
     static GalleryViewer OpenGallery(MainApp app, int row)
     {
-      var home = Start<Home>(app);
-      home.FindViewById<BottomNavigationView>(Resource.Id.bottom_navigation).SelectedItemId = Resource.Id.menu_messages;
+      var home = OpenMessages(app);
       var list = home.FindViewById<ListView>(Resource.Id.listView);
       WaitFor(() => Enumerable.Range(0, list.ChildCount).Count(i => list.GetChildAt(i).FindViewById<ImageView>(Resource.Id.ImgIV) != null) > row);
       Host.Run(() => Enumerable.Range(0, list.ChildCount).Select(i => list.GetChildAt(i).FindViewById<ImageView>(Resource.Id.ImgIV)).Where(v => v != null).ElementAt(row).PerformClick());
