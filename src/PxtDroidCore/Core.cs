@@ -103,24 +103,29 @@ namespace PxtDroidCore
 
   public static class PlatformUtils
   {
+    static ISharedPreferences GetPreferences(string file)
+    {
+      return Android.App.Application.Context.GetSharedPreferences(file, FileCreationMode.Private);
+    }
+
     public static string GetStringPreference(string file, string key, string defValue)
     {
-      return Android.App.Application.Context.GetSharedPreferences(file, FileCreationMode.Private).GetString(key, defValue);
+      return GetPreferences(file).GetString(key, defValue);
     }
 
     public static void SetStringPreference(string file, string key, string value)
     {
-      Android.App.Application.Context.GetSharedPreferences(file, FileCreationMode.Private).Edit().PutString(key, value).Apply();
+      GetPreferences(file).Edit().PutString(key, value).Apply();
     }
 
     public static bool GetBoolPreference(string file, string key, bool defValue)
     {
-      return Android.App.Application.Context.GetSharedPreferences(file, FileCreationMode.Private).GetBoolean(key, defValue);
+      return GetPreferences(file).GetBoolean(key, defValue);
     }
 
     public static void SetBoolPreference(string file, string key, bool value)
     {
-      Android.App.Application.Context.GetSharedPreferences(file, FileCreationMode.Private).Edit().PutBoolean(key, value).Apply();
+      GetPreferences(file).Edit().PutBoolean(key, value).Apply();
     }
 
     public static void OpenFileInOtherApp(Context context, string fileName)
