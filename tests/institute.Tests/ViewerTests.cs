@@ -126,14 +126,17 @@ namespace institute.Tests
     public void DeletedPostsLeaveTheGalleryAndNonImagesShowThePlaceholder()
     {
       var app = NewApp();
-      var a = ImagePost(app, "a.png");
       File.WriteAllText(Path.Combine(app.AppState.MessageFilesPath, "b.png"), "text");
       var b = AddPost(app, 2, -2, null, "b.png");
-      var viewer = OpenGallery(app, 1);
-      WaitFor(() => viewer.Fragments[1].Fragment.View.FindViewById<PhotoView>(Resource.Id.imgView).ImageResId == Resource.Animation.abc_fade_in);
+      var a = ImagePost(app, "a.png");
+      var c = ImagePost(app, "c.png");
+      var viewer = OpenGallery(app, 0);
+      WaitFor(() => viewer.Fragments[0].Fragment.View.FindViewById<PhotoView>(Resource.Id.imgView).ImageResId == Resource.Animation.abc_fade_in);
       Assert.False(Item(viewer, Resource.Id.ActionShare).IsVisible);
 
       var broadcasts = LocalBroadcastManager.GetInstance(app);
+      broadcasts.SendBroadcast(new Intent("PostDeleted").PutExtra("key", c.ID.ToString()));
+      Assert.Equal("1 of 2", viewer.FindViewById<TextView>(Resource.Id.TitleText).Text);
       broadcasts.SendBroadcast(new Intent("PostDeleted").PutExtra("key", b.ID.ToString()));
       Assert.Equal("1 of 1", viewer.FindViewById<TextView>(Resource.Id.TitleText).Text);
       WaitFor(() => Item(viewer, Resource.Id.ActionShare).IsVisible);

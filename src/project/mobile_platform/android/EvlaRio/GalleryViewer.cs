@@ -286,7 +286,8 @@ namespace institute
                             }
                         }
 
-                        Fragments[index].Fragment.Deleted = true;
+                        if (Fragments[index].Fragment != null)
+                            Fragments[index].Fragment.Deleted = true;
                         Fragments.RemoveAt(index);
                         pageAdapter.NotifyDataSetChanged();
 
