@@ -332,7 +332,14 @@ namespace Android.Support.Design.Widget
         public int SelectedItemId
         {
             get { return ((Menu)Menu).Items.FirstOrDefault(i => i.IsChecked)?.ItemId ?? 0; }
-            set { lock (Host.Lock) NavigationItemSelected?.Invoke(this, new NavigationItemSelectedEventArgs(Menu.FindItem(value).SetChecked(true))); }
+            set
+            {
+                lock (Host.Lock)
+                {
+                    Touch();
+                    NavigationItemSelected?.Invoke(this, new NavigationItemSelectedEventArgs(Menu.FindItem(value).SetChecked(true)));
+                }
+            }
         }
 
         public class NavigationItemSelectedEventArgs : EventArgs

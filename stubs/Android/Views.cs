@@ -69,6 +69,7 @@ namespace Android.Views
         {
             lock (Host.Lock)
             {
+                Touch();
                 if (clickListener == null && Click == null) return false;
                 clickListener?.OnClick(this);
                 Click?.Invoke(this, EventArgs.Empty);
@@ -81,10 +82,14 @@ namespace Android.Views
         {
             lock (Host.Lock)
             {
+                Touch();
                 if (longClickListener != null) return longClickListener.OnLongClick(this);
                 return Parent is Android.Widget.ListView list && list.LongPressRow(this);
             }
         }
+
+        /// <summary>A touch on the view is first told to the activity that shows it.</summary>
+        internal void Touch() { (Context as Android.App.Activity)?.OnUserInteraction(); }
 
         public T FindViewById<T>(int id) where T : View { return Find(id) as T; }
         internal virtual View Find(int id) { return Id == id ? this : null; }
@@ -277,6 +282,7 @@ namespace Android.Widget
         {
             lock (Host.Lock)
             {
+                Touch();
                 listener?.OnStartTrackingTouch(this);
                 Progress = progress;
                 listener?.OnProgressChanged(this, progress, true);
@@ -334,7 +340,11 @@ namespace Android.Widget
 
         public bool PerformItemClick(View view, int position, long id)
         {
-            lock (Host.Lock) ItemClick?.Invoke(this, new AdapterView.ItemClickEventArgs(this, view, position, id));
+            lock (Host.Lock)
+            {
+                Touch();
+                ItemClick?.Invoke(this, new AdapterView.ItemClickEventArgs(this, view, position, id));
+            }
             return true;
         }
 

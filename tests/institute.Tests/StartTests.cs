@@ -29,9 +29,14 @@ namespace institute.Tests
       AppLib.Global.AddUnreadMessageCount(3);
 
       var again = Start<Home>(app);
-      Assert.Equal(Resource.Id.menu_messages, again.FindViewById<BottomNavigationView>(Resource.Id.bottom_navigation).SelectedItemId);
+      nav = again.FindViewById<BottomNavigationView>(Resource.Id.bottom_navigation);
+      Assert.Equal(Resource.Id.menu_messages, nav.SelectedItemId);
       Assert.Equal(ViewStates.Visible, again.TvNotificationBadge.Visibility);
       Assert.Equal("3", again.TvNotificationBadge.Text);
+      WaitFor(() => AppLib.Global.GetUnreadMesageCount() == 0);
+      Assert.Equal(ViewStates.Visible, again.TvNotificationBadge.Visibility);
+      nav.SelectedItemId = Resource.Id.menu_messages;
+      Assert.Equal(ViewStates.Gone, again.TvNotificationBadge.Visibility);
     }
 
     [Fact]
