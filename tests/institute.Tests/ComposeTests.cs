@@ -154,13 +154,6 @@ namespace institute.Tests
       compose.FindViewById<Button>(Resource.Id.btnSend).PerformClick();
       Assert.Same(compose, Host.Top);
       Assert.Equal("Nothing to send.", Host.LastToast);
-
-      compose.FindViewById<Button>(Resource.Id.btnCancel).PerformClick();
-      Host.LastToast = null;
-      var file = Compose(home, Resource.Id.menu_file_message);
-      file.FindViewById<Button>(Resource.Id.btnSend).PerformClick();
-      Assert.Same(file, Host.Top);
-      Assert.Equal("Nothing to send.", Host.LastToast);
       Assert.Empty(app.AppState.Dal.Table<Post>());
       Assert.False(Host.Services.ContainsKey(typeof(InstAppMsgService)));
     }

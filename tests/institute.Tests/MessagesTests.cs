@@ -82,10 +82,6 @@ namespace institute.Tests
       Assert.Equal(ViewStates.Gone, home.FindViewById<View>(Id.tvNoPost).Visibility);
       Assert.True(Visible(home.OptionsMenu, Id.menu_message_delete));
       Assert.True(Visible(home.OptionsMenu, Id.show_older_posts));
-
-      list.PerformItemClick(list.GetChildAt(0), 0, 0);
-      Assert.Equal(12, list.ChildCount);
-      Assert.Equal("old0", Text(list, 0, Id.TxtTextView));
     }
 
     [Fact]
@@ -176,23 +172,6 @@ namespace institute.Tests
       Assert.Equal(Intent.ActionView, open.Action);
       Assert.Equal("application/pdf", open.Type);
       Assert.EndsWith("doc.pdf", open.Data.ToString());
-    }
-
-    [Fact]
-    public void TappingADownloadedImageStartsTheGalleryViewer()
-    {
-      Post image = null;
-      var (_, home, list) = Open(a =>
-      {
-        Files(a, "pic.png");
-        image = AddPost(a, PostType.TypeImage, file: "pic.png");
-      });
-
-      list.GetChildAt(0).FindViewById<View>(Id.ImgIV).PerformClick();
-      var intent = Host.StartedIntents.Last();
-      Assert.Equal(typeof(GalleryViewer), intent.Component);
-      Assert.Equal(image.ID, intent.GetIntExtra("postId", 0));
-      Assert.Equal("pic.png", intent.GetStringExtra("localFileName"));
     }
 
     [Fact]

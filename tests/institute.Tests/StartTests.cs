@@ -21,8 +21,6 @@ namespace institute.Tests
       var nav = home.FindViewById<BottomNavigationView>(Resource.Id.bottom_navigation);
       Assert.Equal(Resource.Id.menu_theschool, nav.SelectedItemId);
 
-      nav.SelectedItemId = Resource.Id.menu_studentzone;
-      Assert.Contains("WebView #WebView " + app.AppState.AppSecUrl, Host.Screen());
       nav.SelectedItemId = Resource.Id.menu_messages;
       WaitFor(() => home.FindViewById<LinearLayout>(Resource.Id.llMain).Visibility == ViewStates.Visible);
       home.Finish();

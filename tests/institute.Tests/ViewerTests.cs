@@ -64,6 +64,8 @@ namespace institute.Tests
       Select(viewer, Resource.Id.ActionRotateCW);
       var name = app.AppState.Dal.Find<Post>(a.ID).LocalImageFileName;
       Assert.Equal("20x40", Size(Path.Combine(app.AppState.MessageFilesPath, name)));
+      Assert.Equal("20x40", Size(Path.Combine(app.AppState.ThumbnailImagesPath, name)));
+      Assert.False(File.Exists(Path.Combine(app.AppState.ThumbnailImagesPath, "a.png")));
       Assert.Equal(40, viewer.Fragments[0].Fragment.View.FindViewById<PhotoView>(Resource.Id.imgView).Bitmap.Height);
       Select(viewer, Resource.Id.ActionRotateAntiCW);
       name = app.AppState.Dal.Find<Post>(a.ID).LocalImageFileName;
@@ -105,21 +107,6 @@ namespace institute.Tests
       Assert.EndsWith("box/p.png", Host.StartedIntents.Last().Data.ToString());
       viewer.OnOptionsItemSelected(new Android.Views.MenuItem(Android.Resource.Id.Home));
       Assert.True(viewer.IsFinishing);
-    }
-
-    [Fact]
-    public void RotatePostImageRenamesThePostAndItsThumbnail()
-    {
-      var app = NewApp();
-      var s = app.AppState;
-      var post = ImagePost(app, "r.jpg", 300, 500);
-      var name = "";
-      Imaging.RotatePostImage(s.MessageFilesPath, s.ThumbnailImagesPath, "r.jpg", post.ID, 90, ref name, s.Dal);
-      Assert.EndsWith(".jpg", name);
-      Assert.Equal(name, s.Dal.Find<Post>(post.ID).LocalImageFileName);
-      Assert.Equal("500x300", Size(Path.Combine(s.MessageFilesPath, name)));
-      Assert.Equal("200x120", Size(Path.Combine(s.ThumbnailImagesPath, name)));
-      Assert.False(File.Exists(Path.Combine(s.MessageFilesPath, "r.jpg")) || File.Exists(Path.Combine(s.ThumbnailImagesPath, "r.jpg")));
     }
 
     [Fact]
