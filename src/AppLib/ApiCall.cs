@@ -3,7 +3,6 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using Org.Json;
 using PxtDroidCore;
 
@@ -37,11 +36,6 @@ namespace AppLib
 
     public void Execute(ApiCallback callback, bool synchronous, int timeoutSeconds)
     {
-      if (!synchronous)
-      {
-        Task.Run(() => Execute(callback, true, timeoutSeconds));
-        return;
-      }
       try
       {
         using (var cts = CancellationTokenSource.CreateLinkedTokenSource(Token))
@@ -76,13 +70,14 @@ namespace AppLib
       public string deviceId { get; set; }
     }
 
-    public Input In { get; } = new Input();
+    public Input In { get; private set; }
     string instCode;
     int version;
 
     public RegisterGcmToken(string apiUrl, int version, string instCode) : base(apiUrl + "RegisterGcmToken")
     {
       Method = HttpMethod.Post;
+      In = new Input();
       this.version = version;
       this.instCode = instCode;
     }
@@ -109,7 +104,9 @@ namespace AppLib
     {
       if (!response.IsSuccessStatusCode)
         return null;
-      long length = response.Content.Headers.ContentLength ?? 0, done = 0;
+      long length = 0, done = 0;
+      if (response.Content.Headers.ContentLength != null)
+        length = response.Content.Headers.ContentLength.Value;
       int n, percent = -1;
       var buffer = new byte[65536];
       using (var input = response.Content.ReadAsStream(token))

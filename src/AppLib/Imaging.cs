@@ -89,7 +89,8 @@ namespace AppLib
     void Changed(float w, float h)
     {
       var scale = Math.Min(Width / w, Height / h);
-      listener?.OnMatrixChanged(new RectF(0, 0, w * scale, h * scale));
+      if (listener != null)
+        listener.OnMatrixChanged(new RectF(0, 0, w * scale, h * scale));
     }
   }
 }

@@ -52,7 +52,7 @@ namespace AppLib
 
     protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
     {
-      if (resultCode != Result.Ok || data?.Data == null)
+      if (resultCode != Result.Ok || data == null || data.Data == null)
         return;
       fileUri = data.Data;
       tvFileName.Text = fileUri.LastPathSegment;

@@ -48,14 +48,16 @@ namespace AppLib
             continue;
           added++;
           int type = p.GetInt("type"), size = p.OptInt("fileSize");
-          string resName = p.OptString("resName", null);
+          string resName = p.OptString("resName", null), extension = null;
+          if (resName != null)
+            extension = Path.GetExtension(resName).TrimStart('.');
           dal.Insert(new Post
           {
             Key = p.GetString("key"), Type = type, Txt = p.OptString("txt", null),
             State = type == PostType.TypeText ? Global.PostState.SEND_SUCCESS : Global.PostState.DOWNLOAD_RETRY,
             PostedAt = DateTime.Parse(p.GetString("postedAt"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal),
             PostedBy = p.OptString("postedBy", null), PostedByUser = p.OptString("postedByUser", null),
-            ResName = resName, FileExtension = Path.GetExtension(resName)?.TrimStart('.'), AudioDurationInMs = p.OptInt("audioDurationInMs"),
+            ResName = resName, FileExtension = extension, AudioDurationInMs = p.OptInt("audioDurationInMs"),
             FileSizeText = type == PostType.TypeText ? null : Global.GetFileSizeText(size),
             Direction = PostDirection.Received
           });
@@ -133,7 +135,9 @@ namespace AppLib
           post.State = Global.PostState.SEND_SUCCESS;
         }
         dal.Update(post);
-        state.OnPostDownloadProgress?.Invoke(temporaryKey, post.State);
+        var progress = state.OnPostDownloadProgress;
+        if (progress != null)
+          progress(temporaryKey, post.State);
         LocalBroadcastManager.GetInstance(this).SendBroadcast(new Intent("PostUpdated"));
       }
     }
@@ -176,7 +180,9 @@ namespace AppLib
     void SetState(ApplicationState state, string key, int postState)
     {
       ((InstituteDal)state.InstDal).Execute("update Post set State = ? where Key = ?", postState, key);
-      state.OnPostDownloadProgress?.Invoke(key, postState);
+      var progress = state.OnPostDownloadProgress;
+      if (progress != null)
+        progress(key, postState);
     }
 
     void Run(ApplicationState state)
@@ -210,7 +216,9 @@ namespace AppLib
       var call = new DownloadFile(state.ApiUrl, key, file, percent =>
       {
         state.BeingDownloadedState = percent;
-        state.OnPostDownloadProgress?.Invoke(key, percent);
+        var progress = state.OnPostDownloadProgress;
+        if (progress != null)
+          progress(key, percent);
       }) { Token = token };
       call.Execute(null, true, 600);
       state.BeingDownloadedPostId = null;

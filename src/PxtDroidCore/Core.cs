@@ -132,7 +132,9 @@ namespace PxtDroidCore
     {
       using (var file = new Java.IO.File(fileName))
       {
-        var mimeType = MimeTypeMap.Singleton.GetMimeTypeFromExtension(MimeTypeMap.GetFileExtensionFromUrl(fileName)) ?? "*/*";
+        var mimeType = MimeTypeMap.Singleton.GetMimeTypeFromExtension(MimeTypeMap.GetFileExtensionFromUrl(fileName));
+        if (string.IsNullOrEmpty(mimeType))
+          mimeType = "*/*";
         var intent = new Intent(Intent.ActionView);
         intent.SetDataAndType(FileProvider.GetUriForFile(context, context.PackageName + ".provider", file), mimeType);
         intent.AddFlags(ActivityFlags.GrantReadUriPermission | ActivityFlags.NewTask);

@@ -10,6 +10,10 @@ namespace institute
     [Activity(Label = "Text Message", Theme = "@style/Theme.CustomDialog")]
     public class TextMessage : FileMessageBase
     {
+        /// <summary>
+        /// Called when the activity is starting.
+        /// </summary>
+        /// <param name="savedInstanceState">Saved Instance State.</param>
         protected override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
