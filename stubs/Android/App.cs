@@ -15,7 +15,7 @@ using Android.Widget;
 
 namespace Android.Runtime
 {
-    public enum JniHandleOwnership { DoNotTransfer, TransferLocalRef }
+    public enum JniHandleOwnership { DoNotTransfer }
 
     [AttributeUsage(AttributeTargets.Assembly)]
     public class ResourceDesignerAttribute : Attribute
@@ -37,8 +37,6 @@ namespace Java.Lang
 {
     public class Object : IJavaObject
     {
-        public Object() { }
-        public Object(IntPtr handle, JniHandleOwnership transfer) { }
         public virtual void Dispose() { }
     }
 }
@@ -49,7 +47,6 @@ namespace Java.IO
     {
         public File(string path) { AbsolutePath = System.IO.Path.GetFullPath(path); }
         public string AbsolutePath { get; }
-        public string Name { get { return System.IO.Path.GetFileName(AbsolutePath); } }
     }
 }
 
@@ -81,7 +78,7 @@ namespace Android.App
         public string[] Actions;
     }
 
-    public enum Result { Canceled = 0, Ok = -1 }
+    public enum Result { Ok = -1 }
     public enum StartCommandResult { NotSticky = 2 }
     public enum StartCommandFlags { None = 0 }
 
@@ -153,7 +150,7 @@ namespace Android.App
             return intent.Component != null && intent.Component.Assembly == App.GetType().Assembly ? intent.Component : null;
         }
 
-        internal static void StartActivity(Context from, Intent intent, int requestCode = -1)
+        internal static void StartActivity(Context from, Intent intent)
         {
             lock (Lock)
             {
@@ -162,7 +159,7 @@ namespace Android.App
                 if (type == null || !typeof(Activity).IsAssignableFrom(type)) return;
                 var caller = from as Activity ?? Top;
                 var a = (Activity)Activator.CreateInstance(type);
-                a.Attach(App, intent, caller, requestCode);
+                a.Attach(App, intent, caller);
                 caller?.DoPause();
                 Activities.Add(a);
                 a.DoCreate();
@@ -187,7 +184,6 @@ namespace Android.App
                     s = (Service)Activator.CreateInstance(intent.Component);
                     s.Attach(App);
                     Services[intent.Component] = s;
-                    s.OnCreate();
                 }
                 s.OnStartCommand(intent, StartCommandFlags.None, 1);
             }
@@ -259,13 +255,10 @@ namespace Android.App
         public bool IsResumed { get; private set; }
         public bool IsStopped { get; private set; }
         Activity caller;
-        int requestCode;
-        Result resultCode = Result.Canceled;
-        Intent resultData;
 
-        internal void Attach(Application app, Intent intent, Activity from, int request)
+        internal void Attach(Application app, Intent intent, Activity from)
         {
-            Application = app; Intent = intent; caller = from; requestCode = request;
+            Application = app; Intent = intent; caller = from;
             Content = new FrameLayout(this) { IsRoot = true };
         }
 
@@ -274,7 +267,7 @@ namespace Android.App
         internal virtual void DoResume()
         {
             OnResume(); IsResumed = true;
-            if (OptionsMenu == null) { OptionsMenu = new Menu(this); OnCreateOptionsMenu(OptionsMenu); }
+            if (OptionsMenu == null) { OptionsMenu = new Menu(); OnCreateOptionsMenu(OptionsMenu); }
         }
         internal virtual void DoPause() { if (IsResumed) { IsResumed = false; OnPause(); } }
         internal virtual void DoStop() { if (!IsStopped) { IsStopped = true; OnStop(); } }
@@ -287,8 +280,7 @@ namespace Android.App
         public void SetContentView(int layoutResId) { ((ViewGroup)Content).RemoveAllViews(); LayoutInflater.Inflate(layoutResId, (ViewGroup)Content, true); }
         public T FindViewById<T>(int id) where T : View { return Content.FindViewById<T>(id); }
         public void RunOnUiThread(Action action) { Host.Run(action); }
-        public void SetResult(Result code, Intent data = null) { resultCode = code; resultData = data; }
-        public void StartActivityForResult(Intent intent, int code) { Host.StartActivity(this, intent, code); }
+        public void StartActivityForResult(Intent intent, int code) { Host.StartActivity(this, intent); }
 
         public virtual void Finish()
         {
@@ -300,12 +292,10 @@ namespace Android.App
                 Host.Activities.Remove(this);
                 if (caller != null && Host.Activities.Contains(caller))
                 {
-                    if (requestCode >= 0) caller.OnActivityResult(requestCode, resultCode, resultData);
                     if (caller.IsStopped) caller.DoStart();
                     caller.DoResume();
                 }
                 DoStop();
-                OnDestroy();
             }
         }
 
@@ -314,7 +304,6 @@ namespace Android.App
         protected virtual void OnResume() { }
         protected virtual void OnPause() { }
         protected virtual void OnStop() { }
-        protected virtual void OnDestroy() { }
         protected virtual void OnSaveInstanceState(Bundle outState) { }
         protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
         public virtual void OnLowMemory() { }
@@ -330,15 +319,12 @@ namespace Android.App
     {
         public Application Application { get; private set; }
         internal void Attach(Application app) { Application = app; }
-        public override Context ApplicationContext { get { return Application; } }
-        public virtual void OnCreate() { }
         public virtual StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId) { return StartCommandResult.NotSticky; }
-        public virtual void OnDestroy() { }
 
         public void StopSelf()
         {
             lock (Host.Lock)
-                if (Host.Services.Remove(GetType())) OnDestroy();
+                Host.Services.Remove(GetType());
         }
     }
 
@@ -375,13 +361,12 @@ namespace Android.App
             public Builder SetMessage(string message) { dialog.Message = message; return this; }
             public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) { return Button(DialogButtonType.Positive, text, handler); }
             public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) { return Button(DialogButtonType.Negative, text, handler); }
-            public AlertDialog Create() { return dialog; }
             public AlertDialog Show() { dialog.Show(); return dialog; }
 
             Builder Button(DialogButtonType which, string text, EventHandler<DialogClickEventArgs> handler)
             {
                 var b = new Button(context) { Text = text };
-                b.Click += (s, e) => { dialog.Dismiss(); handler?.Invoke(dialog, new DialogClickEventArgs((int)which)); };
+                b.Click += (s, e) => { dialog.Dismiss(); handler?.Invoke(dialog, new DialogClickEventArgs()); };
                 dialog.buttons[(int)which] = b;
                 return this;
             }
@@ -398,20 +383,16 @@ namespace Android.Content
 {
     public enum DialogButtonType { Positive = -1, Negative = -2 }
     public enum FileCreationMode { Private = 0 }
-    public enum TrimMemory { Complete = 80 }
+    public enum TrimMemory { }
     public enum IntentFilterPriority { HighPriority = 1000 }
     [Flags] public enum ActivityFlags { GrantReadUriPermission = 1, NewTask = 0x10000000, NewDocument = 0x80000 }
 
-    public class DialogClickEventArgs : EventArgs
-    {
-        public DialogClickEventArgs(int which) { Which = which; }
-        public int Which { get; }
-    }
+    public class DialogClickEventArgs : EventArgs { }
 
     public abstract class Context : Java.Lang.Object
     {
         public const string NotificationService = "notification", ClipboardService = "clipboard", AudioService = "audio",
-            PowerService = "power", ConnectivityService = "connectivity";
+            ConnectivityService = "connectivity";
 
         public virtual Context ApplicationContext { get { return this; } }
         public string PackageName { get { return Android.App.Host.PackageName; } }
@@ -428,7 +409,6 @@ namespace Android.Content
                 case NotificationService: return new Android.App.NotificationManager();
                 case ClipboardService: return new Android.Text.ClipboardManager();
                 case AudioService: return new Android.Media.AudioManager();
-                case PowerService: return new PowerManager();
                 case ConnectivityService: return new Android.Net.ConnectivityManager();
             }
             return null;
@@ -487,7 +467,6 @@ namespace Android.Content
         public ISharedPreferencesEditor PutString(string key, string value) { changes[key] = value; return this; }
         public ISharedPreferencesEditor PutBoolean(string key, bool value) { changes[key] = value.ToString(); return this; }
         public void Apply() { prefs.Save(changes); }
-        public bool Commit() { prefs.Save(changes); return true; }
     }
 
     public class Intent : Java.Lang.Object
@@ -508,7 +487,6 @@ namespace Android.Content
         public Type Component { get; }
         public string Type { get; private set; }
         public Android.Net.Uri Data { get; set; }
-        public ActivityFlags Flags { get; private set; }
 
         public Intent PutExtra(string name, string value) { Extras[name] = value; return this; }
         public Intent PutExtra(string name, int value) { Extras[name] = value; return this; }
@@ -517,7 +495,7 @@ namespace Android.Content
         public int GetIntExtra(string name, int defaultValue) { return Extras.TryGetValue(name, out var v) && v is int i ? i : defaultValue; }
         public Intent SetType(string type) { Type = type; return this; }
         public Intent SetDataAndType(Android.Net.Uri data, string type) { Data = data; Type = type; return this; }
-        public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
+        public Intent AddFlags(ActivityFlags flags) { return this; }
     }
 
     public class IntentFilter : Java.Lang.Object
@@ -586,15 +564,14 @@ namespace Android.OS
 
     public class PowerManager : Java.Lang.Object
     {
-        public static int HeldWakeLocks;
         public static PowerManager FromContext(Context context) { return new PowerManager(); }
         public WakeLock NewWakeLock(WakeLockFlags flags, string tag) { return new WakeLock(); }
 
         public class WakeLock : Java.Lang.Object
         {
             public bool IsHeld { get; private set; }
-            public void Acquire() { if (!IsHeld) { IsHeld = true; HeldWakeLocks++; } }
-            public void Release() { if (IsHeld) { IsHeld = false; HeldWakeLocks--; } }
+            public void Acquire() { IsHeld = true; }
+            public void Release() { IsHeld = false; }
         }
     }
 }

@@ -12,8 +12,7 @@ namespace Android.Graphics
 {
     public struct Color
     {
-        public uint Argb;
-        public static Color White { get { return new Color { Argb = 0xffffffff }; } }
+        public static Color White { get { return new Color(); } }
     }
 
     public class RectF : Java.Lang.Object
@@ -124,7 +123,7 @@ namespace Android.Media
 
 namespace Android.Net
 {
-    public enum ConnectivityType { Mobile = 0, Wifi = 1 }
+    public enum ConnectivityType { Wifi = 1 }
 
     public class Uri : Java.Lang.Object
     {
@@ -210,7 +209,6 @@ namespace Org.Json
     {
         readonly JsonArray node;
         public JSONArray(string json) { node = JsonNode.Parse(json) as JsonArray ?? throw new JSONException(json); }
-        internal JSONArray(JsonArray node) { this.node = node; }
         public int Length() { return node.Count; }
         public JSONObject GetJSONObject(int index) { return new JSONObject((JsonObject)node[index]); }
     }

@@ -17,18 +17,12 @@ namespace Android.Support.V4.App
     {
         public FragmentActivity Activity { get; internal set; }
         public Android.Views.View View { get; internal set; }
-        public Context Context { get { return Activity; } }
 
         public virtual void OnAttach(Android.App.Activity activity) { }
         public virtual void OnCreate(Bundle savedInstanceState) { }
         public virtual Android.Views.View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) { return null; }
-        public virtual void OnStart() { }
         public virtual void OnResume() { }
-        public virtual void OnPause() { }
-        public virtual void OnStop() { }
-        public virtual void OnDestroyView() { }
         public virtual void OnDestroy() { }
-        public virtual void OnDetach() { }
         public void StartActivity(Intent intent) { Activity.StartActivity(intent); }
     }
 
@@ -49,19 +43,14 @@ namespace Android.Support.V4.App
             f.OnCreate(null);
             f.View = f.OnCreateView(activity.LayoutInflater, container, null);
             if (f.View != null) container.AddView(f.View);
-            if (!activity.IsStopped) f.OnStart();
             if (activity.IsResumed) f.OnResume();
         }
 
         internal void Remove(Fragment f)
         {
             if (!Fragments.Remove(f)) return;
-            if (activity.IsResumed) f.OnPause();
-            if (!activity.IsStopped) f.OnStop();
-            f.OnDestroyView();
             f.View?.Parent?.RemoveView(f.View);
             f.OnDestroy();
-            f.OnDetach();
             f.Activity = null;
         }
     }
@@ -93,10 +82,7 @@ namespace Android.Support.V4.App
         public FragmentManager SupportFragmentManager { get { return fm ?? (fm = new FragmentManager(this)); } }
         internal List<Fragment> Fragments { get { return fm?.Fragments.ToList() ?? new List<Fragment>(); } }
 
-        internal override void DoStart() { base.DoStart(); Fragments.ForEach(f => f.OnStart()); }
         internal override void DoResume() { base.DoResume(); Fragments.ForEach(f => f.OnResume()); }
-        internal override void DoPause() { if (IsResumed) Fragments.ForEach(f => f.OnPause()); base.DoPause(); }
-        internal override void DoStop() { if (!IsStopped) Fragments.ForEach(f => f.OnStop()); base.DoStop(); }
     }
 
     public abstract class FragmentStatePagerAdapter : Android.Support.V4.View.PagerAdapter
@@ -174,7 +160,7 @@ namespace Android.Support.V4.View
         }
 
         public interface IOnPageChangeListener { void OnPageSelected(int position); }
-        public interface IPageTransformer { void TransformPage(Android.Views.View page, float position); }
+        public interface IPageTransformer { }
 
         public class SimpleOnPageChangeListener : Java.Lang.Object, IOnPageChangeListener
         {
@@ -239,7 +225,7 @@ namespace Android.Support.V7.App
         {
             lock (Host.Lock)
             {
-                var mode = new Android.Support.V7.View.ActionMode(callback, this);
+                var mode = new Android.Support.V7.View.ActionMode(callback);
                 callback.OnCreateActionMode(mode, mode.Menu);
                 callback.OnPrepareActionMode(mode, mode.Menu);
                 return Host.ActionMode = mode;
@@ -265,7 +251,7 @@ namespace Android.Support.V7.View
     public class ActionMode : Java.Lang.Object
     {
         readonly ICallback callback;
-        internal ActionMode(ICallback callback, Context context) { this.callback = callback; Menu = new Menu(context); }
+        internal ActionMode(ICallback callback) { this.callback = callback; Menu = new Menu(); }
         public IMenu Menu { get; }
         public string Title { get; set; }
 
@@ -318,7 +304,7 @@ namespace Android.Support.Design.Widget
     {
         public BottomNavigationView(Context c, IAttributeSet a = null) : base(c, a)
         {
-            Menu = new Menu(c);
+            Menu = new Menu();
             new MenuInflater(c).Inflate(Host.Id(((XmlAttributes)a)["menu"]), Menu);
             var menuView = new Android.Support.Design.Internal.BottomNavigationMenuView(c);
             foreach (var item in ((Menu)Menu).Items)

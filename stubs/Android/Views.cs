@@ -24,7 +24,7 @@ namespace Android.Util
 namespace Android.Views
 {
     public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
-    [Flags] public enum GravityFlags { Center = 17, Bottom = 80 }
+    [Flags] public enum GravityFlags { Bottom = 80 }
 
     public class MotionEvent : Java.Lang.Object { }
 
@@ -157,9 +157,7 @@ namespace Android.Views
     public interface IMenuItem : IDisposable
     {
         int ItemId { get; }
-        string Title { get; }
         bool IsVisible { get; }
-        bool IsChecked { get; }
         IMenuItem SetVisible(bool visible);
         IMenuItem SetChecked(bool check);
         Java.Lang.Object ActionProvider { get; }
@@ -167,8 +165,6 @@ namespace Android.Views
 
     public class Menu : Java.Lang.Object, IMenu
     {
-        public Menu(Context context) { Context = context; }
-        internal Context Context;
         public readonly List<MenuItem> Items = new List<MenuItem>();
         public IMenuItem FindItem(int id) { return Items.FirstOrDefault(i => i.ItemId == id); }
     }
@@ -226,8 +222,8 @@ namespace Android.Views
 namespace Android.Widget
 {
     public enum ToastLength { Short, Long }
-    public enum ChoiceMode { None, Single, Multiple }
-    public enum TranscriptMode { Disabled, Normal }
+    public enum ChoiceMode { Multiple = 2 }
+    public enum TranscriptMode { Normal = 1 }
 
     public class LinearLayout : ViewGroup { public LinearLayout(Context c, IAttributeSet a = null) : base(c, a) { } }
     public class FrameLayout : ViewGroup { public FrameLayout(Context c, IAttributeSet a = null) : base(c, a) { } }
@@ -325,11 +321,10 @@ namespace Android.Widget
         public TranscriptMode TranscriptMode { get; set; }
         public int FirstVisiblePosition { get { return 0; } }
         public int HeaderViewsCount { get { return 0; } }
-        public int SelectedItemPosition { get; private set; }
         public event EventHandler<AdapterView.ItemClickEventArgs> ItemClick;
         public event EventHandler<AdapterView.ItemLongClickEventArgs> ItemLongClick;
 
-        public void SetSelection(int position) { SelectedItemPosition = position; }
+        public void SetSelection(int position) { }
 
         void Refresh()
         {
