@@ -115,7 +115,7 @@ namespace AppLib
         {
           output.Write(buffer, 0, n);
           done += n;
-          if (done * 100 / length != percent)
+          if (length > 0 && done * 100 / length != percent)
             progress(percent = (int)(done * 100 / length));
         }
       return file;

@@ -7,6 +7,7 @@ using Android.OS;
 using Android.Views;
 using Android.Webkit;
 using Android.Widget;
+using Path = System.IO.Path;
 
 namespace AppLib
 {

@@ -26,6 +26,7 @@ namespace AppLib
       if (!state.IsMsgSyncCallInProgress)
       {
         state.IsMsgSyncCallInProgress = true;
+        LocalBroadcastManager.GetInstance(this).SendBroadcast(new Intent("SyncOperationStarted"));
         Task.Run(() => Sync(state, (InstituteDal)state.InstDal));
       }
       return StartCommandResult.NotSticky;
@@ -33,43 +34,49 @@ namespace AppLib
 
     void Sync(ApplicationState state, InstituteDal dal)
     {
-      int after = dal.ExecuteScalerValue<int>("select ifnull(max(cast(Key as integer)), 0) from Post where Direction = ?", PostDirection.Received);
-      var call = new ApiCall(state.ApiUrl + "Posts?after=" + after);
-      call.Execute(null, true, 45);
       string action = "ConnectivityProblem";
-      if (call.ResultCode == 200)
+      try
       {
-        var posts = new JSONArray(call.Result);
-        int added = 0;
-        for (int i = 0; i < posts.Length(); i++)
+        int after = dal.ExecuteScalerValue<int>("select ifnull(max(cast(Key as integer)), 0) from Post where Direction = ?", PostDirection.Received);
+        var call = new ApiCall(state.ApiUrl + "Posts?after=" + after);
+        call.Execute(null, true, 45);
+        if (call.ResultCode == 200)
         {
-          var p = posts.GetJSONObject(i);
-          if (dal.ExecuteScalerValue<int>("select count(*) from Post where Key = ?", p.GetString("key")) > 0)
-            continue;
-          added++;
-          int type = p.GetInt("type"), size = p.OptInt("fileSize");
-          string resName = p.OptString("resName", null), extension = null;
-          if (resName != null)
-            extension = Path.GetExtension(resName).TrimStart('.');
-          dal.Insert(new Post
+          var posts = new JSONArray(call.Result);
+          int added = 0;
+          for (int i = 0; i < posts.Length(); i++)
           {
-            Key = p.GetString("key"), Type = type, Txt = p.OptString("txt", null),
-            State = type == PostType.TypeText ? Global.PostState.SEND_SUCCESS : Global.PostState.DOWNLOAD_RETRY,
-            PostedAt = DateTime.Parse(p.GetString("postedAt"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal),
-            PostedBy = p.OptString("postedBy", null), PostedByUser = p.OptString("postedByUser", null),
-            ResName = resName, FileExtension = extension, AudioDurationInMs = p.OptInt("audioDurationInMs"),
-            FileSizeText = type == PostType.TypeText ? null : Global.GetFileSizeText(size),
-            Direction = PostDirection.Received
-          });
+            var p = posts.GetJSONObject(i);
+            if (dal.ExecuteScalerValue<int>("select count(*) from Post where Key = ?", p.GetString("key")) > 0)
+              continue;
+            added++;
+            int type = p.GetInt("type"), size = p.OptInt("fileSize");
+            string resName = p.OptString("resName", null), extension = null;
+            if (resName != null)
+              extension = Path.GetExtension(resName).TrimStart('.');
+            dal.Insert(new Post
+            {
+              Key = p.GetString("key"), Type = type, Txt = p.OptString("txt", null),
+              State = type == PostType.TypeText ? Global.PostState.SEND_SUCCESS : Global.PostState.DOWNLOAD_RETRY,
+              PostedAt = DateTime.Parse(p.GetString("postedAt"), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal),
+              PostedBy = p.OptString("postedBy", null), PostedByUser = p.OptString("postedByUser", null),
+              ResName = resName, FileExtension = extension, AudioDurationInMs = p.OptInt("audioDurationInMs"),
+              FileSizeText = type == PostType.TypeText ? null : Global.GetFileSizeText(size),
+              Direction = PostDirection.Received
+            });
+          }
+          Global.AddUnreadMessageCount(added);
+          action = added > 0 ? "PostUpdated" : "NoNewAnnouncement";
         }
-        Global.AddUnreadMessageCount(added);
-        action = added > 0 ? "PostUpdated" : "NoNewAnnouncement";
       }
-      Global.SetSyncPending(call.ResultCode != 200);
-      state.IsMsgSyncCallInProgress = false;
-      LocalBroadcastManager.GetInstance(this).SendBroadcast(new Intent(action));
-      LocalBroadcastManager.GetInstance(this).SendBroadcast(new Intent("SyncOperationCompleted"));
-      StopSelf();
+      finally
+      {
+        Global.SetSyncPending(action == "ConnectivityProblem");
+        state.IsMsgSyncCallInProgress = false;
+        LocalBroadcastManager.GetInstance(this).SendBroadcast(new Intent(action));
+        LocalBroadcastManager.GetInstance(this).SendBroadcast(new Intent("SyncOperationCompleted"));
+        StopSelf();
+      }
     }
   }
 
@@ -131,7 +138,7 @@ namespace AppLib
         {
           var answer = new JSONObject(call.Result);
           post.Key = answer.GetString("key");
-          post.PostedAt = DateTime.Parse(answer.GetString("postedAt")).ToUniversalTime();
+          post.PostedAt = DateTime.Parse(answer.GetString("postedAt"), CultureInfo.InvariantCulture).ToUniversalTime();
           post.State = Global.PostState.SEND_SUCCESS;
         }
         dal.Update(post);
@@ -148,6 +155,7 @@ namespace AppLib
   {
     readonly List<string> queue = new List<string>();
     string current;
+    int lastStartId;
     CancellationTokenSource cancel;
 
     public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
@@ -156,6 +164,7 @@ namespace AppLib
       string key = intent.GetStringExtra("postId");
       lock (queue)
       {
+        lastStartId = startId;
         if (intent.GetStringExtra("cmd") == "cancel")
         {
           if (key == current)
@@ -173,6 +182,8 @@ namespace AppLib
             Task.Run(() => Run(state));
           }
         }
+        if (current == null)
+          StopSelf(startId);
       }
       return StartCommandResult.NotSticky;
     }
@@ -187,6 +198,7 @@ namespace AppLib
 
     void Run(ApplicationState state)
     {
+      int startId;
       while (true)
       {
         string key;
@@ -195,15 +207,23 @@ namespace AppLib
           if (queue.Count == 0)
           {
             current = null;
+            startId = lastStartId;
             break;
           }
           current = key = queue[0];
           queue.RemoveAt(0);
           cancel = new CancellationTokenSource();
         }
-        Download(state, key, cancel.Token);
+        try
+        {
+          Download(state, key, cancel.Token);
+        }
+        catch (Exception)
+        {
+          SetState(state, key, Global.PostState.DOWNLOAD_RETRY);
+        }
       }
-      StopSelf();
+      StopSelf(startId);
     }
 
     void Download(ApplicationState state, string key, CancellationToken token)

@@ -182,6 +182,7 @@ namespace institute
           AppLib.Imaging.RotateImage(Path.Combine(ImageRootPath, Fragments[CurrentPhotoIndex].Container), Fragments[CurrentPhotoIndex].ResFileName, degree);
         }
         catch (Exception) {
+          RunOnUiThread(() => Toast.MakeText(this, "Failed to rotate photo.", ToastLength.Short).Show());
         }
       });
 
@@ -429,7 +430,8 @@ namespace institute
 			base.OnDestroy();
 			if (imgView != null)
 			{
-				imgView.Resources.Dispose();
+				if (imgView.Drawable != null)
+					imgView.Drawable.Dispose();
 				imgView.Dispose();
 				imgView = null;
 			}
@@ -486,8 +488,8 @@ namespace institute
 			if (imgView != null)
 			{
 				
-				if (!fromCreate)
-				imgView.Resources.Dispose();
+				if (!fromCreate && imgView.Drawable != null)
+				imgView.Drawable.Dispose();
 
         if (string.IsNullOrEmpty(fragData.ResFileName)) {
           fragData.IsActive = false;
@@ -519,6 +521,9 @@ namespace institute
             }
           }
         }
+
+        if (imgView == null)
+          return false;
 
 				imgView.Visibility = ViewStates.Visible;
 			

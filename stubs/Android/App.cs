@@ -185,7 +185,7 @@ namespace Android.App
                     s.Attach(App);
                     Services[intent.Component] = s;
                 }
-                s.OnStartCommand(intent, StartCommandFlags.None, 1);
+                s.OnStartCommand(intent, StartCommandFlags.None, ++s.LastStartId);
             }
         }
 
@@ -321,10 +321,19 @@ namespace Android.App
         internal void Attach(Application app) { Application = app; }
         public virtual StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId) { return StartCommandResult.NotSticky; }
 
+        internal int LastStartId;
+
         public void StopSelf()
         {
             lock (Host.Lock)
                 Host.Services.Remove(GetType());
+        }
+
+        public void StopSelf(int startId)
+        {
+            lock (Host.Lock)
+                if (startId == LastStartId)
+                    Host.Services.Remove(GetType());
         }
     }
 

@@ -82,6 +82,11 @@ namespace Android.Graphics
     }
 }
 
+namespace Android.Graphics.Drawables
+{
+    public class Drawable : Java.Lang.Object { }
+}
+
 namespace Android.Media
 {
     public enum Stream { Music = 3 }

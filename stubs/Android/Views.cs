@@ -252,6 +252,7 @@ namespace Android.Widget
         public ImageView(Context c, IAttributeSet a = null) : base(c, a) { }
         public int ImageResId { get; private set; }
         public Bitmap Bitmap { get; private set; }
+        public Android.Graphics.Drawables.Drawable Drawable { get { return Bitmap != null || ImageResId != 0 ? new Android.Graphics.Drawables.Drawable() : null; } }
         public virtual void SetImageResource(int resId) { ImageResId = resId; Bitmap = null; }
         public virtual void SetImageBitmap(Bitmap bm) { Bitmap = bm == null ? null : new Bitmap(bm.Sk.Copy()); ImageResId = 0; }
         internal override string Describe() { return Bitmap != null ? " bitmap " + Bitmap.Width + "x" + Bitmap.Height : ImageResId != 0 ? " src " + Host.NameOf(ImageResId) : ""; }
@@ -306,16 +307,18 @@ namespace Android.Widget
         public void NotifyDataSetChanged() { lock (Host.Lock) Changed?.Invoke(); }
     }
 
-    /// <summary>A list whose every row is a child, made anew from the adapter on each change.</summary>
+    /// <summary>A list whose every row is a child, bound anew from the adapter on each change; a row of the
+    /// same view type is handed back for recycling, the one that stood at the same position first.</summary>
     public class ListView : ViewGroup
     {
         public ListView(Context c, IAttributeSet a = null) : base(c, a) { }
 
         dynamic adapter;
+        readonly List<int> types = new List<int>();
         public Java.Lang.Object Adapter
         {
             get { return adapter; }
-            set { adapter = value; ((dynamic)value).Changed += new Action(Refresh); Refresh(); }
+            set { adapter = value; ((dynamic)value).Changed += new Action(Refresh); RemoveAllViews(); types.Clear(); Refresh(); }
         }
         public ChoiceMode ChoiceMode { get; set; }
         public TranscriptMode TranscriptMode { get; set; }
@@ -328,9 +331,23 @@ namespace Android.Widget
 
         void Refresh()
         {
+            var scrap = Children.ToList();
+            var scrapTypes = types.ToList();
             RemoveAllViews();
+            types.Clear();
             for (int i = 0; i < (int)adapter.Count; i++)
-                AddView((View)adapter.GetView(i, null, this));
+            {
+                int type = adapter.GetItemViewType(i);
+                int j = i < scrap.Count && scrapTypes[i] == type ? i : scrapTypes.IndexOf(type);
+                View convertView = null;
+                if (type >= 0 && j >= 0)
+                {
+                    convertView = scrap[j];
+                    scrapTypes[j] = -1;
+                }
+                AddView((View)adapter.GetView(i, convertView, this));
+                types.Add(type);
+            }
         }
 
         public bool PerformItemClick(View view, int position, long id)

@@ -89,7 +89,9 @@ namespace institute.Tests
     {
       var (app, home, list) = Open(a =>
       {
-        AddPost(a, PostType.TypeText, txt: "one");
+        var old = AddPost(a, PostType.TypeText, txt: "one");
+        old.PostedAt = new DateTime(2013, 5, 1);
+        a.AppState.Dal.Update(old);
         AddPost(a, PostType.TypeText, state: Global.PostState.SEND_FAIL, txt: "two");
         Files(a, "pic.png");
         AddPost(a, PostType.TypeImage, file: "pic.png");
@@ -116,6 +118,7 @@ namespace institute.Tests
       Confirm("Delete selected message(s)?");
       WaitFor(() => list.ChildCount == 1);
       Assert.Equal("two", Text(list, 0, Id.TxtTextView));
+      Assert.Equal(ViewStates.Visible, list.GetChildAt(0).FindViewById<View>(Id.TimeStampTextView).Visibility);
       Assert.False(File.Exists(Path.Combine(app.AppState.MessageFilesPath, "pic.png")));
       Assert.False(File.Exists(Path.Combine(app.AppState.ThumbnailImagesPath, "pic.png")));
     }

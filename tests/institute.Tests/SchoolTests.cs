@@ -18,19 +18,19 @@ namespace institute.Tests
       var web = home.FindViewById<WebView>(Resource.Id.WebView);
       Assert.Equal("file:///android_asset/content/home.html", web.Url);
 
-      web.ClickLink("http://lakesideschool.example/news");
-      Assert.Equal("http://lakesideschool.example/news", web.Url);
+      web.ClickLink("https://lakesideschool.example/news");
+      Assert.Equal("https://lakesideschool.example/news", web.Url);
       Assert.Same(home, Host.Top);
 
       web.ClickLink("https://www.example.org/");
       var view = Host.StartedIntents.Last();
       Assert.Equal(Intent.ActionView, view.Action);
       Assert.Equal("https://www.example.org/", view.Data.ToString());
-      Assert.Equal("http://lakesideschool.example/news", web.Url);
+      Assert.Equal("https://lakesideschool.example/news", web.Url);
 
-      web.ClickLink("http://lakesideschool.example/files/term-dates.pdf");
+      web.ClickLink("https://lakesideschool.example/files/term-dates.pdf");
       var doc = Assert.IsType<DocViewer>(Host.Top);
-      Assert.Equal("http://lakesideschool.example/files/term-dates.pdf", doc.FindViewById<WebView>(Resource.Id.WebView).Url);
+      Assert.Equal("https://lakesideschool.example/files/term-dates.pdf", doc.FindViewById<WebView>(Resource.Id.WebView).Url);
       Assert.Equal("Document is loading...", Host.LastToast);
     }
 
@@ -39,9 +39,9 @@ namespace institute.Tests
     {
       var app = NewApp();
       PxtDroidCore.PlatformUtils.SetStringPreference("general", "LastFragment", "Message");
-      var home = Start<Home>(app, new Intent(app, typeof(Home)).PutExtra("targetLink", "http://lakesideschool.example/events"));
+      var home = Start<Home>(app, new Intent(app, typeof(Home)).PutExtra("targetLink", "https://lakesideschool.example/events"));
       Assert.Equal(Resource.Id.menu_theschool, home.FindViewById<BottomNavigationView>(Resource.Id.bottom_navigation).SelectedItemId);
-      Assert.Equal("http://lakesideschool.example/events", home.FindViewById<WebView>(Resource.Id.WebView).Url);
+      Assert.Equal("https://lakesideschool.example/events", home.FindViewById<WebView>(Resource.Id.WebView).Url);
     }
 
     [Fact]

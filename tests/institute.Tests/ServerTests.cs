@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.Support.Design.Widget;
@@ -154,6 +158,33 @@ namespace institute.Tests
       Assert.Equal(-1, State(app, 3));
       Assert.Equal(new[] { app.AppState.Dal.Find<Post>(1).LocalImageFileName }, Directory.GetFiles(app.AppState.MessageFilesPath).Select(Path.GetFileName));
       Assert.Equal(200, ((ImageView)Row(home, 0, Resource.Id.ImgIV)).Bitmap.Width);
+
+      File.WriteAllBytes(Path.Combine(server.Folder, "2"), new byte[3]);
+      lock (Host.Lock)
+      {
+        Row(home, 1, Resource.Id.ImgDownloadLayout).PerformClick();
+        Row(home, 2, Resource.Id.ImgDownloadLayout).PerformClick();
+      }
+      WaitFor(() => State(app, 3) == -2);
+      Assert.Equal(-1, State(app, 2));
+
+      var unsized = new TcpListener(IPAddress.Loopback, 0);
+      unsized.Start();
+      Task.Run(() =>
+      {
+        using (var client = unsized.AcceptTcpClient())
+        using (var stream = client.GetStream())
+        {
+          var request = new StreamReader(stream);
+          while (request.ReadLine() != "") { }
+          stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nConnection: close\r\n\r\n"));
+          stream.Write(File.ReadAllBytes(Path.Combine(server.Folder, "1")));
+        }
+      });
+      PlatformUtils.SetStringPreference("general", "ApiUrl", "http://127.0.0.1:" + ((IPEndPoint)unsized.LocalEndpoint).Port + "/api/");
+      Row(home, 1, Resource.Id.ImgDownloadLayout).PerformClick();
+      WaitFor(() => State(app, 2) == -2);
+      unsized.Stop();
       server.Listener.Stop();
     }
 
@@ -170,6 +201,14 @@ namespace institute.Tests
       WaitFor(() => !app.AppState.IsMsgSyncCallInProgress);
       Assert.Equal(3, app.AppState.Dal.Table<Post>().Count());
       Assert.False(Global.GetSyncPending());
+
+      WritePosts(server.Folder, "{\"key\":4}");
+      Refresh(home);
+      WaitFor(() => !app.AppState.IsMsgSyncCallInProgress);
+      Assert.Equal("Connectivity problem!", Host.LastToast);
+      WritePosts(server.Folder, Post(4, 1, "Four"));
+      Refresh(home);
+      WaitFor(() => List(home).ChildCount == 4);
       server.Listener.Stop();
     }
   }

@@ -203,8 +203,9 @@ namespace institute
 						if (convertView != null) {
 							v = convertView;
 							var imgImage = v.FindViewById<ImageView> (Resource.Id.ImgIV);
-							var drawable = imgImage.Resources;
-							drawable.Dispose ();
+							var drawable = imgImage.Drawable;
+							if (drawable != null)
+								drawable.Dispose ();
 						} else {
 							v = context.LayoutInflater.Inflate (Resource.Layout.image_message_row, null);
 						}
@@ -215,8 +216,9 @@ namespace institute
 							if (convertView != null) {
 								v = convertView;
 								var imgPlayBtn = v.FindViewById<ImageView> (Resource.Id.AudioPlayPauseBtn);
-								var drawable = imgPlayBtn.Resources;
-								drawable.Dispose ();
+								var drawable = imgPlayBtn.Drawable;
+								if (drawable != null)
+									drawable.Dispose ();
 							} else {
 								v = context.LayoutInflater.Inflate (Resource.Layout.audio_message_row, null);
 							}
@@ -224,8 +226,9 @@ namespace institute
 							if (convertView != null) {
 								v = convertView;
 								var imgDrawable = v.FindViewById<ImageView> (Resource.Id.AudioFileBtn);
-								var drawable = imgDrawable.Resources;
-								drawable.Dispose ();
+								var drawable = imgDrawable.Drawable;
+								if (drawable != null)
+									drawable.Dispose ();
 							} else {
 								v = context.LayoutInflater.Inflate (Resource.Layout.audio_file_message_row, null);
 							}
@@ -289,6 +292,7 @@ namespace institute
 					}
 					var timeStampTextView = view.FindViewById<TextView> (Resource.Id.TimeStampTextView);
 					timeStampTextView.Text = date;
+					timeStampTextView.Visibility = ViewStates.Visible;
 				}
 			}
 		}

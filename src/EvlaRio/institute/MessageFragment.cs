@@ -400,6 +400,8 @@ namespace institute
                             break;
                         }
                     }
+                    if (i == m)
+                        return;
 
                     if (postState == (int)Institute.Global.PostState.SEND_SUCCESS)
                     {
@@ -771,6 +773,7 @@ namespace institute
                         }
                         catch (Exception e)
                         {
+                            StopPlaying();
                             Toast.MakeText(Home, "Failed to initialize audio player.", ToastLength.Short).Show();
                         }
                     }
@@ -834,7 +837,7 @@ namespace institute
         {
             if (audioSeekBar == null || audioTimeInfo == null || !audioSeekBar.IsShown)
             {
-                StopPlaying();
+                Home.RunOnUiThread(StopPlaying);
                 return;
             }
 

@@ -155,6 +155,7 @@ namespace institute
         intentFilter.AddAction("PostDeleted");
         intentFilter.AddAction("NoNewAnnouncement");
         intentFilter.AddAction("PostUpdated");
+        intentFilter.AddAction("SyncOperationStarted");
         intentFilter.AddAction("SyncOperationCompleted");
         intentFilter.AddAction("ConnectivityProblem");
         LocalBroadcastManager.GetInstance(this).RegisterReceiver(bcReceiver, intentFilter);

@@ -42,10 +42,10 @@ namespace institute
       AppState.StorageId = AppState.AppId;
       AppState.LocalUrl = "file:///android_asset/content/home.html";
 
-      AppState.AppWwwUrl = "http://lakesideschool.example/";
-      AppState.AppUrl = "http://lakesideschool.example/";
+      AppState.AppWwwUrl = "https://lakesideschool.example/";
+      AppState.AppUrl = "https://lakesideschool.example/";
 
-      AppState.AppSecUrl = "http://lakesideschool.example/";
+      AppState.AppSecUrl = "https://lakesideschool.example/";
 
       AppState.PackageName = "net.example." + AppState.AppId;
 

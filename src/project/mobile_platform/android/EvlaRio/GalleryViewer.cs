@@ -208,6 +208,8 @@ namespace institute
         {
             base.OnStart();
 
+            IsActivityStopped = false;
+
             ApiCallback cb = OnEventReceived;
 
             bcReceiver = new AppServiceBroadcastReceiver(cb, this);
@@ -293,10 +295,13 @@ namespace institute
 
                         if (Fragments.Count == 0)
                         {
+                            ((MainApp)Application).ActivityGalleryViewer = null;
                             Finish();
                         }
                         else
                         {
+                            if (index < CurrentPhotoIndex)
+                                CurrentPhotoIndex--;
                             if (CurrentPhotoIndex >= Fragments.Count)
                                 CurrentPhotoIndex = Fragments.Count - 1;
 
@@ -333,7 +338,10 @@ namespace institute
                         Fragments[CurrentPhotoIndex].LocalFileName = NewFileName;
                     }
                 }
-                catch (Exception) { }
+                catch (Exception)
+                {
+                    RunOnUiThread(() => Toast.MakeText(this, "Failed to rotate photo.", ToastLength.Short).Show());
+                }
             });
 
             if (Fragments[CurrentPhotoIndex].Fragment != null)
