@@ -625,7 +625,7 @@ namespace institute
         }
 
         // ActionMode.ICallback implementation
-        public bool OnPrepareActionMode(ActionMode mode, IMenu p1)
+        public bool OnPrepareActionMode(ActionMode mode, IMenu menu)
         {
             return false;
         }

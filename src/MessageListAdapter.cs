@@ -225,8 +225,8 @@ namespace institute
 						} else {
 							if (convertView != null) {
 								v = convertView;
-								var imgDrawable = v.FindViewById<ImageView> (Resource.Id.AudioFileBtn);
-								var drawable = imgDrawable.Drawable;
+								var imgFileBtn = v.FindViewById<ImageView> (Resource.Id.AudioFileBtn);
+								var drawable = imgFileBtn.Drawable;
 								if (drawable != null)
 									drawable.Dispose ();
 							} else {
@@ -518,8 +518,8 @@ namespace institute
 								}
 							} else {		//when audio file message
 								if (!string.IsNullOrEmpty (post.ResName)) {
-									var fileNewTextView = view.FindViewById<TextView> (Resource.Id.AudioFileNameTextView);
-									fileNewTextView.Text = post.ResName;
+									var fileNameTextView = view.FindViewById<TextView> (Resource.Id.AudioFileNameTextView);
+									fileNameTextView.Text = post.ResName;
 								}
 								var audioFileBtn = view.FindViewById<ImageView> (Resource.Id.AudioFileBtn);
 								var audioLayout = view.FindViewById<LinearLayout> (Resource.Id.AudioFileLayout);
@@ -542,8 +542,8 @@ namespace institute
 									audioLayout.SetOnClickListener (null);
 									audioLayout.SetOnLongClickListener (null);
 								}
-								var fileNameTextView = view.FindViewById<TextView> (Resource.Id.AudioFileExtTextView);
-								fileNameTextView.Text = post.FileExtension;
+								var fileExtTextView = view.FindViewById<TextView> (Resource.Id.AudioFileExtTextView);
+								fileExtTextView.Text = post.FileExtension;
 								var fileDownloadLayout = view.FindViewById<LinearLayout> (Resource.Id.ImgDownloadLayout);
 								var fileProgressBar = view.FindViewById<ProgressBar> (Resource.Id.ImgDownloadProgressBar);
 								var fileFileSizeTextView = view.FindViewById<TextView> (Resource.Id.ImgFileSizeTextView);

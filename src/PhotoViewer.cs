@@ -213,8 +213,8 @@ namespace institute
 						using (Java.IO.File file = new Java.IO.File(filePath))
 						{
 							Intent intent = new Intent(Intent.ActionView);
-							Android.Net.Uri apkURI = Android.Support.V4.Content.FileProvider.GetUriForFile(this, this.ApplicationContext.PackageName + ".provider", file);
-							intent.SetDataAndType(apkURI, "image/*");
+							Android.Net.Uri fileUri = Android.Support.V4.Content.FileProvider.GetUriForFile(this, this.ApplicationContext.PackageName + ".provider", file);
+							intent.SetDataAndType(fileUri, "image/*");
 							intent.AddFlags(ActivityFlags.NewDocument);
 							intent.AddFlags(ActivityFlags.GrantReadUriPermission);
 							StartActivity(intent);

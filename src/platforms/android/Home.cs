@@ -77,8 +77,8 @@ namespace institute
         }
       };
 
-      var bottomNavigationView = (BottomNavigationItemView)((BottomNavigationMenuView)btmNavigation.GetChildAt(0)).GetChildAt(2);
-      var v = LayoutInflater.From(this).Inflate(Resource.Layout.NotitificationLayout, bottomNavigationView, true);
+      var messagesItemView = (BottomNavigationItemView)((BottomNavigationMenuView)btmNavigation.GetChildAt(0)).GetChildAt(2);
+      var v = LayoutInflater.From(this).Inflate(Resource.Layout.NotitificationLayout, messagesItemView, true);
       TvNotificationBadge = v.FindViewById<TextView>(Resource.Id.messagenotificationbadge);
 
       //by default theschool tab selected. 

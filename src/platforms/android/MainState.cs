@@ -50,13 +50,13 @@ namespace institute
       {
         System.Threading.Tasks.Task.Run(() =>
         {
-          var myAccount = new RegisterGcmToken(this.ApiUrl, this.AppInternalVersion, this.InstCode) {
+          var registerGcmToken = new RegisterGcmToken(this.ApiUrl, this.AppInternalVersion, this.InstCode) {
             In = {
               mobileNo = regUser.MobileNo, key = regUser.Key, deviceId = regUser.Token
             }
           };
-          myAccount.Execute(null, true, 45);
-          if (myAccount.ResultCode == 200)
+          registerGcmToken.Execute(null, true, 45);
+          if (registerGcmToken.ResultCode == 200)
             PxtDroidCore.PlatformUtils.SetBoolPreference("general", "RegisterGcmTokenToServer", false);
         });
       }
