@@ -210,9 +210,7 @@ namespace institute
 
             IsActivityStopped = false;
 
-            ApiCallback cb = OnEventReceived;
-
-            bcReceiver = new AppServiceBroadcastReceiver(cb, this);
+            bcReceiver = new AppServiceBroadcastReceiver(OnEventReceived, this);
 
             try
             {

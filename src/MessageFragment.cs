@@ -207,7 +207,7 @@ namespace institute
             {
                 listViewAdapter.UpdatePostList(AppState.Dal, unreadCount);
 
-                if ((listView.Adapter as MessageListAdapter).Count == 0)
+                if (listViewAdapter.Count == 0)
                 {
                     isNoPost = true;
 
@@ -293,7 +293,7 @@ namespace institute
             // show more posts
             listViewAdapter.UpdatePostList(AppState.Dal, unreadCount, true);
 
-            if ((listView.Adapter as MessageListAdapter).Count == 0)
+            if (listViewAdapter.Count == 0)
             {
                 isNoPost = true;
 
@@ -356,7 +356,7 @@ namespace institute
 
             if (listViewAdapter[position].State == Institute.Global.PostState.SEND_SUCCESS || listViewAdapter[position].State == Institute.Global.PostState.SEND_FAIL)
             {
-                actionMode = (Home as AppCompatActivity).StartSupportActionMode(this);
+                actionMode = Home.StartSupportActionMode(this);
 
                 if (v != null)
                 {
@@ -403,7 +403,7 @@ namespace institute
                     if (i == m)
                         return;
 
-                    if (postState == (int)Institute.Global.PostState.SEND_SUCCESS)
+                    if (postState == Institute.Global.PostState.SEND_SUCCESS)
                     {
                         Institute.PostQuickDetail q = AppState.Dal.QueryRecord<Institute.PostQuickDetail>("Select ID, Key, PostedAt, PostedByUser, AudioDurationInMs from Post where ID = ?", new object[] {
                             listViewAdapter[i].ID });
@@ -422,9 +422,9 @@ namespace institute
                     {
                         listViewAdapter.ResetProgressState(v, i);
 
-                        if (postState == (int)Institute.Global.PostState.SEND_SUCCESS ||
-                            oldPostState == (int)Institute.Global.PostState.DOWNLOAD_RETRY ||
-                            oldPostState == (int)Institute.Global.PostState.SEND_FAIL)
+                        if (postState == Institute.Global.PostState.SEND_SUCCESS ||
+                            oldPostState == Institute.Global.PostState.DOWNLOAD_RETRY ||
+                            oldPostState == Institute.Global.PostState.SEND_FAIL)
                         {
                             if (i == listViewAdapter.Count - 1)
                                 listView.SetSelection(i);
@@ -539,7 +539,7 @@ namespace institute
         public void OnDestroyActionMode(ActionMode mode)
         {
             listViewAdapter.DeselectAllItems();
-            (listView.Adapter as MessageListAdapter).NotifyDataSetChanged();
+            listViewAdapter.NotifyDataSetChanged();
 
             actionMode = null;
 
@@ -653,7 +653,7 @@ namespace institute
         {
             if (isNoPost)
             {
-                if ((listView.Adapter as MessageListAdapter).Count == 0)
+                if (listViewAdapter.Count == 0)
                     FragView.FindViewById<TextView>(Resource.Id.tvNoPost).Visibility = ViewStates.Visible;
                 else
                 {

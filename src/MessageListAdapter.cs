@@ -251,7 +251,7 @@ namespace institute
 				}
 
 				//Bind the content area click event
-				View layout = (View)(v.FindViewById<LinearLayout> (Resource.Id.content_area));
+				View layout = v.FindViewById<LinearLayout> (Resource.Id.content_area);
 				layout.Tag = position.ToString ();
 				layout.SetOnClickListener (fragment);
 			}
