@@ -134,7 +134,7 @@ namespace institute
 
 			Task.Run(() =>
 			{
-				var posts = AppState.Dal.QueryRecords<PostGalleryDetail>("select ID, LocalImageFileName, PostedAt, PostedBy, PostedByUser from Post where Type = 2 and State = ? and IsDeleted = 0 order by ID ASC", -2);
+				var posts = AppState.Dal.QueryRecords<PostGalleryDetail>("select ID, LocalImageFileName, PostedAt, PostedBy, PostedByUser from Post where Type = 2 and State = ? and IsDeleted = 0 order by ID ASC", Global.PostState.SEND_SUCCESS);
 
 				var allFragments = new List<GalleryFragmentData>();
 				var newIndex = 0;
@@ -215,7 +215,7 @@ namespace institute
             try
             {
                 var iFilter = new IntentFilter();
-                iFilter.Priority = 1000;
+                iFilter.Priority = (int)IntentFilterPriority.HighPriority;
 
                 iFilter.AddAction("NewPostReceived");
                 iFilter.AddAction("PostDeleted");
@@ -365,7 +365,7 @@ namespace institute
 
                 case Resource.Id.ActionOpen:
                     var filePath = Path.Combine(ImageRootPath, Fragments[CurrentPhotoIndex].LocalFileName);
-                    if ((int)Build.VERSION.SdkInt >= 11)
+                    if (Build.VERSION.SdkInt >= BuildVersionCodes.Honeycomb)
                     {
                         using (var file = new Java.IO.File(filePath))
                         {

@@ -302,7 +302,7 @@ namespace institute
 			try {
 				if (null != view) {
 					Post post = posts [adapterDataPosition];
-					if ((post.State == -4) && (post.Key == appState.BeingDownloadedPostId)) {
+					if ((post.State == Global.PostState.DOWNLOAD_QUEUED) && (post.Key == appState.BeingDownloadedPostId)) {
 						post.State = appState.BeingDownloadedState;
 					}
 					switch (post.Type) {
@@ -313,12 +313,12 @@ namespace institute
 
 							var btnSurvey = view.FindViewById<Button> (Resource.Id.TxtSurveyBtn);
 							btnSurvey.TransformationMethod = null;
-							if (post.State == -1) {
+							if (post.State == Global.PostState.DOWNLOAD_RETRY) {
 								view.FindViewById<ProgressBar> (Resource.Id.UploadCompleteDummy).Visibility = ViewStates.Gone;
 								btnSurvey.Visibility = ViewStates.Visible;
 								btnSurvey.Tag = adapterDataPosition.ToString ();
 								btnSurvey.SetOnClickListener (fragment);
-							} else if (post.State == -2) {
+							} else if (post.State == Global.PostState.SEND_SUCCESS) {
 								view.FindViewById<ProgressBar> (Resource.Id.UploadCompleteDummy).Visibility = ViewStates.Gone;
 								btnSurvey.Visibility = ViewStates.Gone;
 							} else {
@@ -330,7 +330,7 @@ namespace institute
 						case PostType.TypeImage:
 							var imgIV = view.FindViewById<ImageView> (Resource.Id.ImgIV);
 							var imgLayout = view.FindViewById<FrameLayout> (Resource.Id.img_layout);
-							if (post.State == -6) {
+							if (post.State == Global.PostState.SEND_FAIL) {
 								imgIV.SetImageResource (Resource.Drawable.pause3);
 								imgIV.Visibility = ViewStates.Visible;
 								imgIV.Tag = adapterDataPosition.ToString ();
@@ -340,7 +340,7 @@ namespace institute
 								imgLayout.Tag = adapterDataPosition.ToString ();
 								imgLayout.SetOnClickListener (fragment);
 								imgLayout.SetOnLongClickListener (fragment);
-							} else if (post.State == -2) {
+							} else if (post.State == Global.PostState.SEND_SUCCESS) {
 								if (!string.IsNullOrEmpty (post.LocalImageFileName)) {
 									Bitmap bitmap = BitmapFactory.DecodeFile (System.IO.Path.Combine (tnImageFolderPath, post.LocalImageFileName));
 									if (bitmap != null) {
@@ -372,7 +372,7 @@ namespace institute
 							var imgDownloadBtn = view.FindViewById<ImageButton> (Resource.Id.ImgDownloadBtn);
 
 							imgFileSizeTextView.Text = post.FileSizeText;
-							if (post.State == -5 || post.State == -4 || post.State == -3) {
+							if (post.State == -5 || post.State == Global.PostState.DOWNLOAD_QUEUED || post.State == Global.PostState.SEND_QUEUED) {
 								view.FindViewById<ProgressBar> (Resource.Id.UploadCompleteDummy).Visibility = ViewStates.Visible;
 								imgProgressBar.Visibility = ViewStates.Gone;
 								imgDownloadLayout.Visibility = ViewStates.Gone;
@@ -391,7 +391,7 @@ namespace institute
 								imgDownloadBtn.Visibility = ViewStates.Visible;
 								imgDownloadBtn.Tag = adapterDataPosition.ToString ();
 								imgDownloadBtn.SetOnClickListener (fragment);
-							} else if (post.State == -2) {		//when a file upload or download is complete
+							} else if (post.State == Global.PostState.SEND_SUCCESS) {		//when a file upload or download is complete
 								view.FindViewById<ProgressBar> (Resource.Id.UploadCompleteDummy).Visibility = ViewStates.Gone;
 								imgProgressBar.Visibility = ViewStates.Gone;
 								imgDownloadLayout.Visibility = ViewStates.Gone;
@@ -399,7 +399,7 @@ namespace institute
 								imgFileSizeTextView.Visibility = ViewStates.Gone;
 								imgDownloadBtn.Visibility = ViewStates.Gone;
 								imgDownloadBtn.SetOnClickListener (null);
-							} else if (post.State == -1) {
+							} else if (post.State == Global.PostState.DOWNLOAD_RETRY) {
 								imgDownloadLayout.Visibility = ViewStates.Visible;
 								imgDownloadLayout.Tag = adapterDataPosition.ToString ();
 								view.FindViewById<ImageView> (Resource.Id.ImgDownloadIcon).SetImageResource (Resource.Drawable.download_icon);
@@ -409,7 +409,7 @@ namespace institute
 								imgFileSizeTextView.Visibility = ViewStates.Visible;
 								imgDownloadBtn.Visibility = ViewStates.Gone;
 								imgDownloadBtn.SetOnClickListener (null);
-							} else if (post.State == -6) {
+							} else if (post.State == Global.PostState.SEND_FAIL) {
 								imgDownloadLayout.Visibility = ViewStates.Gone;
 								imgDownloadLayout.SetOnClickListener (null);
 								imgProgressBar.Visibility = ViewStates.Gone;
@@ -432,14 +432,14 @@ namespace institute
 								var playPauseBtn = view.FindViewById<ImageView> (Resource.Id.AudioPlayPauseBtn);
 								var playPauseBtnLayout = view.FindViewById<FrameLayout> (Resource.Id.AudioPlayPauseBtnLayout);
 								var downloadLayout = view.FindViewById<LinearLayout> (Resource.Id.AudioDownloadLayout);
-								if (post.State == -6) {
+								if (post.State == Global.PostState.SEND_FAIL) {
 									playPauseBtn.SetImageResource (Resource.Drawable.pause3);
 									playPauseBtn.Visibility = ViewStates.Visible;
 									playPauseBtnLayout.Tag = adapterDataPosition.ToString ();
 									playPauseBtnLayout.SetOnClickListener (fragment);
 									playPauseBtnLayout.SetOnLongClickListener (fragment);
 									downloadLayout.Visibility = ViewStates.Gone;
-								} else if (post.State == -2 || post.Direction == PostDirection.Sent) {
+								} else if (post.State == Global.PostState.SEND_SUCCESS || post.Direction == PostDirection.Sent) {
 									if (!string.IsNullOrEmpty (post.ResName)) {
 										playPauseBtn.SetImageResource (Resource.Drawable.play_pause_btn_back_state);
 										playPauseBtn.Visibility = ViewStates.Visible;
@@ -450,7 +450,7 @@ namespace institute
 										seekBar.SetOnSeekBarChangeListener (fragment);
 										var durationTextView = view.FindViewById<TextView> (Resource.Id.AudioDurationdTextView);
 										durationTextView.Text = "00:00" + " / " + new System.TimeSpan (0, 0, 0, 0, post.AudioDurationInMs).ToString (@"mm\:ss");
-										seekBar.Enabled = (post.State == -2);
+										seekBar.Enabled = (post.State == Global.PostState.SEND_SUCCESS);
 										playPauseBtnLayout.Tag = adapterDataPosition.ToString ();
 										playPauseBtnLayout.SetOnClickListener (fragment);
 										playPauseBtnLayout.SetOnLongClickListener (fragment);
@@ -467,7 +467,7 @@ namespace institute
 								var fileFileSizeTextView = view.FindViewById<TextView> (Resource.Id.AudioFileSizeTextView);
 								fileSizeTextView.Text = post.FileSizeText;
 								fileFileSizeTextView.Text = post.FileSizeText;
-								if (post.Direction == PostDirection.Sent || (post.State == -2)) {
+								if (post.Direction == PostDirection.Sent || (post.State == Global.PostState.SEND_SUCCESS)) {
 									fileFileSizeTextView.Visibility = ViewStates.Gone;
 								} else {
 									fileFileSizeTextView.Visibility = ViewStates.Visible;
@@ -476,7 +476,7 @@ namespace institute
 								var audioProgressBar = view.FindViewById<ProgressBar> (Resource.Id.AudioDownloadProgressBar);
 								var audioDownloadBtn = view.FindViewById<ImageButton> (Resource.Id.AudioDownloadBtn);
 
-								if (post.State == -5 || post.State == -4 || post.State == -3) {
+								if (post.State == -5 || post.State == Global.PostState.DOWNLOAD_QUEUED || post.State == Global.PostState.SEND_QUEUED) {
 									view.FindViewById<ProgressBar> (Resource.Id.UploadCompleteDummy).Visibility = ViewStates.Visible;
 									audioProgressBar.Visibility = ViewStates.Gone;
 									audioDownloadLayout.Visibility = ViewStates.Gone;
@@ -493,14 +493,14 @@ namespace institute
 									audioDownloadBtn.Visibility = ViewStates.Visible;
 									audioDownloadBtn.Tag = adapterDataPosition.ToString ();
 									audioDownloadBtn.SetOnClickListener (fragment);
-								} else if (post.State == -2) {		//when a file upload or download is complete
+								} else if (post.State == Global.PostState.SEND_SUCCESS) {		//when a file upload or download is complete
 									view.FindViewById<ProgressBar> (Resource.Id.UploadCompleteDummy).Visibility = ViewStates.Gone;
 									audioProgressBar.Visibility = ViewStates.Gone;
 									audioDownloadLayout.Visibility = ViewStates.Gone;
 									audioDownloadLayout.SetOnClickListener (null);
 									audioDownloadBtn.Visibility = ViewStates.Gone;
 									audioDownloadBtn.SetOnClickListener (null);
-								} else if (post.State == -1) {
+								} else if (post.State == Global.PostState.DOWNLOAD_RETRY) {
 									audioDownloadLayout.Visibility = ViewStates.Visible;
 									audioDownloadLayout.Tag = adapterDataPosition.ToString ();
 									view.FindViewById<ImageView> (Resource.Id.ImgDownloadIcon).SetImageResource (Resource.Drawable.download_icon);
@@ -509,7 +509,7 @@ namespace institute
 									audioProgressBar.Visibility = ViewStates.Gone;
 									audioDownloadBtn.Visibility = ViewStates.Gone;
 									audioDownloadBtn.SetOnClickListener (null);
-								} else if (post.State == -6) {
+								} else if (post.State == Global.PostState.SEND_FAIL) {
 									audioDownloadLayout.Visibility = ViewStates.Gone;
 									audioDownloadLayout.SetOnClickListener (null);
 									audioProgressBar.Visibility = ViewStates.Gone;
@@ -523,13 +523,13 @@ namespace institute
 								}
 								var audioFileBtn = view.FindViewById<ImageView> (Resource.Id.AudioFileBtn);
 								var audioLayout = view.FindViewById<LinearLayout> (Resource.Id.AudioFileLayout);
-								if (post.State == -6) {
+								if (post.State == Global.PostState.SEND_FAIL) {
 									audioFileBtn.SetImageResource (Resource.Drawable.pause3);
 									audioFileBtn.Visibility = ViewStates.Visible;
 									audioLayout.Tag = adapterDataPosition.ToString ();
 									audioLayout.SetOnClickListener (fragment);
 									audioLayout.SetOnLongClickListener (fragment);
-								} else if (post.State == -2 || post.Direction == PostDirection.Sent) {
+								} else if (post.State == Global.PostState.SEND_SUCCESS || post.Direction == PostDirection.Sent) {
 									if (!string.IsNullOrEmpty (post.ResName)) {
 										audioFileBtn.SetImageResource (Resource.Drawable.music_file);
 										audioFileBtn.Visibility = ViewStates.Visible;
@@ -550,7 +550,7 @@ namespace institute
 								var fileDownloadBtn = view.FindViewById<ImageButton> (Resource.Id.AudioDownloadBtn);
 
 								fileFileSizeTextView.Text = post.FileSizeText;
-								if (post.State == -5 || post.State == -4 || post.State == -3) {
+								if (post.State == -5 || post.State == Global.PostState.DOWNLOAD_QUEUED || post.State == Global.PostState.SEND_QUEUED) {
 									view.FindViewById<ProgressBar> (Resource.Id.UploadCompleteDummy).Visibility = ViewStates.Visible;
 									fileProgressBar.Visibility = ViewStates.Gone;
 									fileDownloadLayout.Visibility = ViewStates.Gone;
@@ -569,7 +569,7 @@ namespace institute
 									fileDownloadBtn.Visibility = ViewStates.Visible;
 									fileDownloadBtn.Tag = adapterDataPosition.ToString ();
 									fileDownloadBtn.SetOnClickListener (fragment);
-								} else if (post.State == -2) {		//when a file upload or download is complete
+								} else if (post.State == Global.PostState.SEND_SUCCESS) {		//when a file upload or download is complete
 									view.FindViewById<ProgressBar> (Resource.Id.UploadCompleteDummy).Visibility = ViewStates.Gone;
 									fileProgressBar.Visibility = ViewStates.Gone;
 									fileDownloadLayout.Visibility = ViewStates.Gone;
@@ -577,7 +577,7 @@ namespace institute
 									fileFileSizeTextView.Visibility = ViewStates.Gone;
 									fileDownloadBtn.Visibility = ViewStates.Gone;
 									fileDownloadBtn.SetOnClickListener (null);
-								} else if (post.State == -1) {
+								} else if (post.State == Global.PostState.DOWNLOAD_RETRY) {
 									fileDownloadLayout.Visibility = ViewStates.Visible;
 									fileDownloadLayout.Tag = adapterDataPosition.ToString ();
 									view.FindViewById<ImageView> (Resource.Id.ImgDownloadIcon).SetImageResource (Resource.Drawable.download_icon);
@@ -587,7 +587,7 @@ namespace institute
 									fileFileSizeTextView.Visibility = ViewStates.Visible;
 									fileDownloadBtn.Visibility = ViewStates.Gone;
 									fileDownloadBtn.SetOnClickListener (null);
-								} else if (post.State == -6) {
+								} else if (post.State == Global.PostState.SEND_FAIL) {
 									fileDownloadLayout.Visibility = ViewStates.Gone;
 									fileDownloadLayout.SetOnClickListener (null);
 									fileProgressBar.Visibility = ViewStates.Gone;
@@ -605,7 +605,7 @@ namespace institute
 							}
 							break;
 					}
-					if (post.State == -2) {
+					if (post.State == Global.PostState.SEND_SUCCESS) {
 						ResetDateTimeStamp (view, adapterDataPosition);
 					}
 					if (post.Visibility == Visibility.Visible) {

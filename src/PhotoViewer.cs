@@ -208,7 +208,7 @@ namespace institute
 				case Resource.Id.miOpen:
 					string filePath = Path.Combine(ImageRootPath, Fragments[CurrentPhotoIndex].Container, Fragments[CurrentPhotoIndex].ResFileName);
 
-					if ((int)Android.OS.Build.VERSION.SdkInt>= 11)
+					if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Honeycomb)
 					{
 						using (Java.IO.File file = new Java.IO.File(filePath))
 						{

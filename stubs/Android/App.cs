@@ -554,7 +554,7 @@ namespace Android.Content.PM
 
 namespace Android.OS
 {
-    public enum BuildVersionCodes { P = 28 }
+    public enum BuildVersionCodes { Honeycomb = 11, P = 28 }
     public enum WakeLockFlags { ScreenDim = 6 }
 
     public class Bundle : Java.Lang.Object
